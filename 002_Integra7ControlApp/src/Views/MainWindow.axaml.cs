@@ -8,9 +8,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
-using Melanchall.DryWetMidi.Devices;
-using Integra7Control.App.ViewModels;
-using CoreTools = Integra7Control.Core.Tools;
 
 namespace Integra7Control.App.Views;
 
@@ -19,17 +16,12 @@ public partial class MainWindow : Window, IStudioSetHost
     private const string SaveIconData =
         "M15,9 L5,9 L5,5 L15,5 Z M12,19 A3,3 0 0,1 9,16 A3,3 0 0,1 12,13 A3,3 0 0,1 15,16 A3,3 0 0,1 12,19 Z M17,3 L5,3 C3.89,3 3,3.9 3,5 L3,19 A2,2 0 0,0 5,21 L19,21 A2,2 0 0,0 21,19 L21,7 Z";
 
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
-
     // One row of the tone list: accent strip, favourite star, details, and play/send/save actions.
     private Control BuildToneRow()
     {
         var row = new Border { Height = 26 };
         row.Bind(Border.BackgroundProperty, new Binding("RowBackground"));
-        row.Bind(ToolTip.TipProperty, new Binding("RowToolTip"));
+        row.Bind(ToolTip.TipProperty, new Binding("Tip"));
 
         var grid = new Grid
         {
@@ -52,17 +44,17 @@ public partial class MainWindow : Window, IStudioSetHost
 
         var accent = new Border();
         Grid.SetColumn(accent, 0);
-        accent.Bind(Border.BackgroundProperty, new Binding("AccentBrush"));
+        accent.Bind(Border.BackgroundProperty, new Binding("BarBrush"));
         grid.Children.Add(accent);
 
         var star = NewCellButton(1, "star");
-        star.Bind(ContentControl.ContentProperty, new Binding("FavoriteGlyph"));
-        star.Bind(Button.ForegroundProperty, new Binding("FavoriteBrush"));
-        star.Bind(Button.IsVisibleProperty, new Binding("CanFavorite"));
+        star.Bind(ContentControl.ContentProperty, new Binding("Star"));
+        star.Bind(Button.ForegroundProperty, new Binding("StarBrush"));
+        star.Bind(Button.IsVisibleProperty, new Binding("CanFavourite"));
 
         AddText(2, "Category");
 
-        var number = AddText(3, "Number");
+        var number = AddText(3, "ListNo");
         number.HorizontalAlignment = HorizontalAlignment.Right;
         number.Margin = new Thickness(6, 0, 14, 0);
 
@@ -72,14 +64,14 @@ public partial class MainWindow : Window, IStudioSetHost
         var bank = AddText(5, "Bank");
         bank.TextTrimming = TextTrimming.CharacterEllipsis;
 
-        AddText(6, "Group");
+        AddText(6, "Needs");
 
-        var program = AddText(7, "Program");
+        var program = AddText(7, "Patch");
         program.HorizontalAlignment = HorizontalAlignment.Right;
         program.Margin = new Thickness(6, 0, 14, 0);
 
         var play = NewCellButton(8, "play");
-        play.Bind(ContentControl.ContentProperty, new Binding("PlayGlyph"));
+        play.Bind(ContentControl.ContentProperty, new Binding("PlayText"));
         play.FontSize = 13;
         play.Bind(Button.ForegroundProperty, new Binding("PlayBrush"));
         play.Bind(Button.IsVisibleProperty, new Binding("CanPlay"));

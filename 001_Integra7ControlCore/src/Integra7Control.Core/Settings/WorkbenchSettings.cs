@@ -175,7 +175,7 @@ public sealed class WorkbenchSettings
         OperatingSystem.IsMacOS()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                 "Library", "Application Support")
-            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+            : Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create),
         "Tallowmere Labs", "Integra7Control Workbench");
 
     public static string FilePath => Path.Combine(Folder, "Workbench.settings.json");

@@ -9,11 +9,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Integra7Control.App.Controls;
 using Integra7Control.App.Theme;
-using Integra7Control.Core.Charlie;
-using Integra7Control.Core.Importing;
 using Integra7Control.Core.Midi;
-using Integra7Control.Core.Model;
-using Integra7Control.Core.Recordings;
 using Integra7Control.Core.Settings;
 using System;
 using System.Diagnostics;
@@ -34,45 +30,7 @@ namespace Integra7Control.App.Views
         });
 
         private static readonly Thickness PartCellMargin = new Thickness(4, 0);
-        public MainWindow()
-        {
-            InitializeComponent();
-            midi = new Integra7Midi();
-            midi.Activity += () => Dispatcher.UIThread.Post(() => UpdateMidiLight(true));
-            midi.Log += text => Dispatcher.UIThread.Post(() => SetStatus(text, false));
-            settings = WorkbenchSettings.Load();
-            Tags.Load();
-            ApplySettings();
-            FillStyleBox();
-            ThemeManager.Apply(settings.Style);
-            FillPartBox();
-            FillStudioSetChBox();
-            FillDeviceIdBox();
-
-            lightTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(160) };
-            lightTimer.Tick += (_, __) => { lightTimer.Stop(); UpdateMidiLight(false); };
-
-            statusTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(2500) };
-            statusTimer.Tick += (_, __) => { statusTimer.Stop(); StatusText.Text = ""; };
-            StatusText.Text = "";
-
-            BuildList();
-            SetDefaultCategory();
-            RefreshList();
-            RefreshSortHeaders();
-            PopulateMacros();
-            BuildTileGrid();
-            InitList();
-            PreviewProgress.IsVisible = false;
-
-            portTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1500) };
-            portTimer.Tick += (_, __) => OnPortTimer();
-            partsReadTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(80) };
-            partsReadTimer.Tick += async (_, __) => { partsReadTimer.Stop(); await ReadPartsAsync(); };
-            initialising = false;
-            OpenPorts();
-        }
-
+        private const double PartCellWidth = 300;
         private void StyleBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (initialising || StyleBox.SelectedIndex < 0) return;

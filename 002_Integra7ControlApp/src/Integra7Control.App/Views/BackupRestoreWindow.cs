@@ -31,6 +31,7 @@ public sealed partial class BackupRestoreWindow : Window
     private readonly TextBlock preview;
     private readonly ProgressBar progress;
     private readonly TextBlock status;
+    private readonly Button backupSelected, restoreSelected, cancel;
 
     private bool busy;                  // a backup or restore is running
     private bool cancelRequested;

@@ -7,6 +7,7 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Integra7Control.App.Controls;
+using static Integra7Control.App.Controls.CategoryGrid;
 using Integra7Control.App.Theme;
 using Integra7Control.Core;
 using Integra7Control.Core.Midi;
@@ -525,6 +526,21 @@ public partial class MainWindow : Window, IStudioSetHost
         initialising = wasInit;
     }
 
+    /// <summary>The bank chosen in the drop-down (as the tiles count), the category chosen in the
+    /// category box, and every search word in the name, short name or category.</summary>
+    bool PassesFilters(Tone t)
+    {
+        int bankGroup = SelectedBankGroup;
+        if (bankGroup >= 0 && t.Group != bankGroup) return false;
+        if (openTile >= 0 && openTile < SoundList.Families.Count && CategoryBox.SelectedIndex >= 1
+            && t.Category != SoundList.Families[openTile].Categories[CategoryBox.SelectedIndex - 1]) return false;
+        foreach (var word in (SearchBox.Text ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries))
+            if (!t.Name.Contains(word, StringComparison.OrdinalIgnoreCase)
+                && !t.ShortName.Contains(word, StringComparison.OrdinalIgnoreCase)
+                && !t.Category.Contains(word, StringComparison.OrdinalIgnoreCase)) return false;
+        return true;
+    }
+
     /// <summary>Recount the tile grid against the current bank filter.</summary>
     void UpdateTiles()
     {
@@ -636,7 +652,7 @@ public partial class MainWindow : Window, IStudioSetHost
         ListTitle.Text = header + "   (" + candidates.Count + ")";
 
         string current = currentToneByChannel.TryGetValue(settings.PartChannel, out var c) ? c : null;
-        rows = candidates.Select((t, i) => new ToneRow(t, ++displayCounter, t.Key == current)).ToList();
+        rows = candidates.Select((t, i) => new ToneRow(t, i, settings.IsFavourite(t.Key), IsPlayable(t), t.Key == current)).ToList();
         foreach (var row in rows) row.IsPlaying = playingKey != null && row.Tone.Key == playingKey;
 
         suppressSend = true;   // the reload must not send anything

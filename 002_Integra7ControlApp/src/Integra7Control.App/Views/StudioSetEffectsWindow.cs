@@ -57,7 +57,7 @@ public sealed class StudioSetEffectsWindow : Window
         CanResize = false;
         ShowInTaskbar = false;
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
-        FontFamily = Theme.ThemeManager.UiFont;
+        FontFamily = Integra7Control.App.Theme.ThemeManager.UiFont;
 
         var reverbSection = EffectSection(
             "Reverb", reverbOn, reverbType, reverbLevel, reverbLevelLabel,
@@ -225,8 +225,8 @@ public sealed class StudioSetEffectsWindow : Window
         chorusOn.IsChecked = common[65] != 0;
         reverbType.SelectedIndex = Math.Min(reverb[0], ReverbTypes.Length - 1);
         chorusType.SelectedIndex = Math.Min(chorus[0], ChorusTypes.Length - 1);
-        reverbLevel.Value = Math.Min(reverb[1], 127);
-        chorusLevel.Value = Math.Min(chorus[1], 127);
+        reverbLevel.Value = Math.Min((int)reverb[1], 127);
+        chorusLevel.Value = Math.Min((int)chorus[1], 127);
 
         status.Text = "";
         loading = false;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -201,7 +202,8 @@ public partial class MainWindow : Window, IStudioSetHost
         CategoryBox.SelectionChanged += (_, _) => { if (!initialising) ApplyFilter(); };
         TileGrid.TileClicked += OpenTile;
         ToneList.SelectionChanged += OnToneSelectionChanged;
-        ToneList.AddHandler(Button.ClickEvent, OnRowButtonClick, RoutingStrategies.Direct | RoutingStrategies.Bubble);
+        ToneList.ItemTemplate = new FuncDataTemplate<ToneRow>((_, _) => BuildToneRow());
+        ToneList.AddHandler(Button.ClickEvent, ToneRowButton_Click, RoutingStrategies.Direct | RoutingStrategies.Bubble);
         ToneList.AddHandler(KeyDownEvent, OnToneListKeyDown, RoutingStrategies.Tunnel);
         ToneList.DoubleTapped += OnToneListDoubleTapped;
         ToneList.AddHandler(PointerPressedEvent, OnTonePointerPressed, RoutingStrategies.Tunnel, handledEventsToo: true);
@@ -217,7 +219,7 @@ public partial class MainWindow : Window, IStudioSetHost
         RebuildBankBox();
         UpdateSlotLabels();
         RefreshSavedBox();
-        RefreshPortLists(initial: true);
+        RefreshPortLists(selectSaved: true);
         initialising = false;
         UpdateMidiLight(false);   // paint from the loaded style
         OpenPorts();

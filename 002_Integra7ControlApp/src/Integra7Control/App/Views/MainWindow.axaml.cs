@@ -24,6 +24,17 @@ namespace Integra7Control.App.Views;
 /// <summary>The main window.</summary>
 public partial class MainWindow : Window, IStudioSetHost
 {
+    private enum SortColumn
+    {
+        None,
+        ListNo,
+        Bank,
+        Patch,
+        Name,
+        Category,
+        Needs
+    }
+
     private sealed record BankItem(string Mark, string Text, int Group)
     {
         public override string ToString() =>
@@ -50,6 +61,7 @@ public partial class MainWindow : Window, IStudioSetHost
         public Border Root = null!;
         public Grid Grid = null!;
         public TextBlock Part = null!, Channel = null!, Tone = null!, Bank = null!, Patch = null!;
+        public Button Play = null!, Send = null!;
     }
 
     /// <summary>Five cells, one role each. Every cell is its own <see cref="TextBlock"/> so it sizes to
@@ -262,6 +274,8 @@ public partial class MainWindow : Window, IStudioSetHost
         SetStatus(result, true);
         ScheduleReadParts(1000);
     }
+
+    private async void OnScanStudioSets(object? sender, RoutedEventArgs e) => await ScanStudioSetsAsync();
 
     /// <summary>The star, play, send and save buttons on a Sound List row.</summary>
     private async void ToneRowButton_Click(object? sender, RoutedEventArgs e)

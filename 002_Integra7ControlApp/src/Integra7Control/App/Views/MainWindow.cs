@@ -18,14 +18,9 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Integra7Control.App.Theme;
 using Integra7Control.App.Views;
-using Integra7Control.App.Views.Organise;
-using Integra7Control.Core.Analysis;
 using Integra7Control.Core.Midi;
-using Integra7Control.Core.Mixer;
 using Integra7Control.Core.Settings;
-using Integra7Control.Core.SourceData;
 using Integra7Control.Core.Sounds;
-using Integra7Control.Core.Utility;
 using Melanchall.DryWetMidi.Common;
 using Melanchall.DryWetMidi.Core;
 
@@ -142,7 +137,7 @@ namespace Integra7Control.App.Views
                 if (ToneList.SelectedItem is ToneRow row)
                 {
                     e.Handled = true;
-                    await TogglePreviewAsync(row.Tone, previewThePart: false);
+                    await TogglePreviewAsync(row.Tone, openOptions: false);
                 }
             }
             else if (e.Key is Key.Escape or Key.Back)
@@ -164,7 +159,7 @@ namespace Integra7Control.App.Views
                     await TogglePreviewAsync(row.Tone);
                     break;
                 case "FavoriteButton":
-                    ToggleFavourite(favourites, soundList, row.Tone);
+                    settings.ToggleFavourite(row.Tone.Key);
                     ApplyFilter();
                     break;
             }
@@ -182,7 +177,7 @@ namespace Integra7Control.App.Views
             => OpenUrl(CoffeeUrl);
 
         private void OnSdaWebsite(object? sender, RoutedEventArgs e)
-            => OpenUrl(SdaUrl);
+            => OpenUrl(MelvolinUrl);
 
         private async void OnVersionHistory(object? sender, RoutedEventArgs e)
             => await ShowVersionHistory();
@@ -213,7 +208,7 @@ namespace Integra7Control.App.Views
             }
             catch (Exception ex)
             {
-                SetStatus("Could not open " + url + ": " + ex.Message, error: false);
+                SetStatus("Could not open " + url + ": " + ex.Message, sticky: false);
             }
         }
 
@@ -224,7 +219,7 @@ namespace Integra7Control.App.Views
             link = new Integra7Link(midi) { RefreshParts = () => ScheduleReadParts(200) };
 
             partControls = new PartControlsPanel(midi, settings,
-                text => SetStatus(text, error: false), () => OnEditMacros(), ResendCurrentTone);
+                text => SetStatus(text, sticky: false), () => OnEditMacros(), ResendCurrentTone);
             PartControlsHost.Children.Add(partControls);
             MacrosHost.Children.Add(partControls.MacrosView);
             partControls.ControlSent += OnPartControlSent;
@@ -326,7 +321,7 @@ namespace Integra7Control.App.Views
 
             FeedMixer();        // parts already read, if any
             if (midi.IsInputOpen) ScheduleReadParts(50);
-            else SetStatus("The mixer needs the INTEGRA-7's MIDI In to read the parts (Sound Module panel).", error: true);
+            else SetStatus("The mixer needs the INTEGRA-7's MIDI In to read the parts (Sound Module panel).", sticky: true);
         }
 
         // A dialog of the parts' own belongs on top of the mixer, not behind it.
@@ -510,6 +505,8 @@ namespace Integra7Control.App.Views
             int answered = 0; int responseMs = 0;
 
             partsReadTimer.Stop();       // a manual read supersedes a queued one
+            if (partsReading) { partsReadPending = true; return; }   // one read at a time; again after it
+            partsReading = true;
             try
             {
                 // Ask the system area too: the Studio Set Output pages need
@@ -554,9 +551,23 @@ namespace Integra7Control.App.Views
                         + "   -   reading... (try " + (r + 1) + ")";
                 }
             }
-            finally { SetProgress(false); }
+            finally { SetProgress(false); partsReading = false; }
 
+            lastSystemCommon = systemCommon;
             ShowParts(studioSetName, number, studioSetCommon, data, userNames, answered);
+            if (partsReadPending) { partsReadPending = false; ScheduleReadParts(100); }
+        }
+
+        // The reading's progress, under the parts.
+        private void SetProgress(bool show, string text = "", int percent = 0)
+            => PartsStatus.Text = show ? text + "  " + percent + "%" : "";
+
+        // A whole part block with a channel and a receive switch that make
+        // sense, and longer (with its user tone name) than the one kept.
+        private static bool BetterPartBlock(byte[] candidate, byte[]? kept)
+        {
+            static bool Sane(byte[] b) => b.Length >= Integra7Addresses.StudioSetPartSize && b[0] <= 15 && b[1] <= 1;
+            return Sane(candidate) && (kept == null || !Sane(kept) || candidate.Length > kept.Length);
         }
 
         private void ShowParts(string name, int number, byte[] common, byte[][] data, string[] userNames, int answered)
@@ -651,11 +662,11 @@ namespace Integra7Control.App.Views
             RefreshPartRows();
 
             if (!info.Read)
-                SetStatus("Part " + (part + 1) + " selected (parts not read yet - using channel " + channel + ").", error: false);
+                SetStatus("Part " + (part + 1) + " selected (parts not read yet - using channel " + channel + ").", sticky: false);
             else if (!info.ReceiveOn)
-                SetStatus("Part " + (part + 1) + " selected - its receive switch is off, so it won't play.", error: false);
+                SetStatus("Part " + (part + 1) + " selected - its receive switch is off, so it won't play.", sticky: false);
             else
-                SetStatus("Part " + (part + 1) + " selected: tones are sent on channel " + channel + ".", error: false);
+                SetStatus("Part " + (part + 1) + " selected: tones are sent on channel " + channel + ".", sticky: false);
         }
 
         private void RefreshPartPlayButtons()

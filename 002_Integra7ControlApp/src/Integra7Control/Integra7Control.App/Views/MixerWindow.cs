@@ -649,3 +649,19 @@ public sealed class MixerWindow : Window
         return b;
     }
 }
+
+/// <summary>Builds control trees in line: a panel with its children, an element with a class.</summary>
+internal static class ControlBuilding
+{
+    public static T With<T>(this T panel, params Control[] children) where T : Panel
+    {
+        panel.Children.AddRange(children);
+        return panel;
+    }
+
+    public static T WithClass<T>(this T element, string name) where T : StyledElement
+    {
+        element.Classes.Add(name);
+        return element;
+    }
+}

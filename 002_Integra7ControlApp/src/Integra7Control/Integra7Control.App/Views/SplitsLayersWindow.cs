@@ -162,11 +162,11 @@ public sealed class SplitsLayersWindow : Window
         };
         box.ValueChanged += (_, _) =>
         {
-            lastPart = part;
             if (loading || box.Value is null)
             {
                 return;
             }
+            lastPart = part;
 
             int value = (int)box.Value.Value;
             if (offset == 33 && velHi[part].Value is { } h && h < value)

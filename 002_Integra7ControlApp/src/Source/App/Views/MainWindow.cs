@@ -38,7 +38,7 @@ public partial class MainWindow : Window, IStudioSetHost
         }
         if (!midi.IsOpen)
         {
-            SetStatus("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.", isError: true);
+            SetStatus("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.", sticky: true);
             return;
         }
         var info = parts[p];
@@ -72,7 +72,7 @@ public partial class MainWindow : Window, IStudioSetHost
         }
         if (!midi.IsOpen)
         {
-            SetStatus("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.", isError: true);
+            SetStatus("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.", sticky: true);
             return;
         }
         // "Send to Part" from here sends a program change - the part already has its tone; changing it is what a Studio Set part assignment is for
@@ -98,14 +98,14 @@ public partial class MainWindow : Window, IStudioSetHost
         }
         if (!midi.IsOpen)
         {
-            SetStatus("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.", isError: true);
+            SetStatus("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.", sticky: true);
             return;
         }
         byte[] tone = { (byte)(t.Msb & 0x7F), (byte)(t.Lsb & 0x7F), (byte)((t.Patch - 1) & 0x7F) };
         string? error = midi.WriteData(Integra7Midi.Offset(Integra7Addresses.StudioSetPart(p), 6), tone);
         if (error != null)
         {
-            SetStatus($"Could not put the tone on the part: {error}", isError: true);
+            SetStatus($"Could not put the tone on the part: {error}", sticky: true);
             return;
         }
         SetStatus($"Putting {t.Name} on part {p + 1}...");
@@ -337,6 +337,8 @@ public partial class MainWindow : Window, IStudioSetHost
         }
     }
 
+    private string listPosition = "";
+
     private static string Clock(TimeSpan t) => $"{(int)t.TotalMinutes}:{t.Seconds:D2}";
 
     /// <summary>
@@ -407,6 +409,58 @@ public partial class MainWindow : Window, IStudioSetHost
         await PlayListAsync();
     }
 
+    /// <summary>Wait for the sound to load, then play it the way Preview Options say, until it ends or is cancelled.</summary>
+    private async Task RunPreviewAsync(int channel, bool drumKit, bool studioSet, CancellationToken cancel)
+    {
+        try { await Task.Delay(studioSet ? StudioSetLoadMs : ToneLoadMs, cancel); }
+        catch (TaskCanceledException) { return; }
+        var progress = new Progress<MidiPreview.Progress>(p =>
+            PreviewProgress.Text = listPosition + Clock(p.Elapsed) + " / " + Clock(p.Total));
+        bool drums = drumKit && settings.DrumKitsUseDrumLoop;
+        int mode = settings.PreviewMode, velocity = settings.PreviewVelocity, octave = settings.PreviewOctave;
+        string? error = null;
+        if (mode == WorkbenchSettings.PreviewModePhrase)
+            error = await MidiPreview.PlayPhraseAsync(midi, channel, drums, velocity, octave, progress, cancel);
+        else if (mode == WorkbenchSettings.PreviewModeScale)
+            error = await MidiPreview.PlayScaleAsync(midi, channel, settings.PreviewNotes, settings.PreviewDelay, velocity, octave, progress, cancel);
+        else
+        {
+            var file = mode == WorkbenchSettings.PreviewModeUserFile
+                ? MidiPreview.LoadFile(settings.PreviewUserFile, out error)
+                : MidiPreview.LoadBuiltIn(mode == WorkbenchSettings.PreviewModePianoLoop && !drums ? MidiPreview.PianoLoop : MidiPreview.DrumLoop);
+            if (file != null)
+                error = await MidiPreview.PlayFileAsync(midi, file, channel, octave, progress, cancel);
+        }
+        if (error != null)
+            SetStatus(error, sticky: true);
+    }
+
+    /// <summary>Play Entire List: each tone of the visible list in turn, selected, sent and previewed, until the end or Stop.</summary>
+    private async Task PlayListAsync()
+    {
+        var list = rows.ToList();
+        playingList = true;
+        stopListRequested = false;
+        try
+        {
+            for (int i = 0; i < list.Count && !stopListRequested; i++)
+            {
+                suppressSend = true;
+                ToneList.SelectedItem = list[i];
+                ToneList.ScrollIntoView(list[i]);
+                suppressSend = false;
+                listPosition = $"{i + 1} of {list.Count}   ";
+                await StartPreviewAsync(list[i].Tone, fromList: true);
+            }
+        }
+        finally
+        {
+            playingList = false;
+            listPosition = "";
+            PreviewProgress.Text = "";
+        }
+    }
+
     private async Task StopListAsync()
     {
         stopListRequested = true;
@@ -443,7 +497,7 @@ public partial class MainWindow : Window, IStudioSetHost
         if (soundBanksWindow != null) { soundBanksWindow.Activate(); return; }
         soundBanksWindow = new SoundBanksWindow(soundList, settings,
             onShow: (msb, lsb) => ShowBank(msb, lsb),
-            onPlay: async (msb, lsb) => // show the bank, then play it
+            onPlayAll: async (msb, lsb) => // show the bank, then play it
             {
                 ShowBank(msb, lsb);
                 await PlayListAsync();
@@ -456,9 +510,9 @@ public partial class MainWindow : Window, IStudioSetHost
     {
         if (singlePatchWindow != null) { singlePatchWindow.Activate(); return; }
         singlePatchWindow = new SinglePatchWindow(soundList,
-            sendTone: t => SendTone(t),
-            previewTone: async t => await TogglePreviewAsync(t),
-            saveTone: async t => await SavePatch(t));
+            onSend: t => SendTone(t),
+            onPlay: async t => await TogglePreviewAsync(t),
+            onSave: async t => await SavePatch(t));
         singlePatchWindow.Closed += (_, _) => singlePatchWindow = null;
         singlePatchWindow.Show(this);
     }
@@ -610,7 +664,7 @@ public partial class MainWindow : Window, IStudioSetHost
         string? error = await userSetsWindow.ShowDialog<string?>(this);
         userSetsWindow = null;
         if (!string.IsNullOrEmpty(error))
-            SetStatus(error, isError: true);
+            SetStatus(error, sticky: true);
     }
 
     private void OnBackupRestore(object? sender, RoutedEventArgs e)

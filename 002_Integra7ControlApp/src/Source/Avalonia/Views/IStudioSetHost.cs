@@ -8,14 +8,14 @@ public interface IStudioSetHost
 {
     Integra7Midi Midi { get; }
     WorkbenchSettings Settings { get; }
-    string CheckStudioSetConnection();
+    string? CheckStudioSetConnection();
     Task SelectStudioSetAsync(int number);
-    string SetCurrentStudioSetName(string name);
-    Task<string> ReadCurrentStudioSetNameAsync();
+    string? SetCurrentStudioSetName(string name);
+    Task<string?> ReadCurrentStudioSetNameAsync();
     string GetStudioSetName(int number);
-    string GetKnownStudioSetName(int number);
+    string? GetKnownStudioSetName(int number);
     void UpdateStudioSetName(int number, string name);
-    Task<string> ReadStudioSetNamesAsync(int first, int count);
+    Task<string?> ReadStudioSetNamesAsync(int first, int count);
     string ToneName(int msb, int lsb, int patch);
     void SaveSettings();
     void RefreshParts();
