@@ -230,5 +230,39 @@ public async Task<byte[]?>RequestIdentityAsync(int timeoutMs=1000)
     finally{lock(pendingLock)pendingIdentity=null;requestGate.Release();}
 }
 
+///<summary>The time of the last reply to ReadPartAsync, ReadStudioSetCommonAsync or ReadSystemCommonAsync, in ms.</summary>
+public int LastResponseMs{get;private set;}
+private async Task<byte[]?>ReadBlockAsync(byte[]address,int size,int timeoutMs)
+{
+    var r=await RequestAsync(address,size,timeoutMs);
+    if(!r.Ok)return null;
+    LastResponseMs=(int)r.Milliseconds;return r.Data;
+}
+
+///<summary>One StudioSet Part block (0x4D bytes), followed by its Temporary Tone's name when its bank has one. Null unless the block came back whole.</summary>
+public async Task<byte[]?>ReadPartAsync(int part)
+{
+    var data=await ReadBlockAsync(Integra7Addresses.StudioSetPart(part),Integra7Addresses.StudioSetPartSize,300);
+    if(data==null)return null;
+    var at=Integra7Addresses.TemporaryToneNameAddress(part,data[Integra7Addresses.PartBankMsb],out int len);
+    var name=at==null?null:await ReadBlockAsync(at,len,300);
+    return name==null?data:data.Concat(name).ToArray();
+}
+///<summary>StudioSet Common (0x54 bytes) followed by the Setup's Studio Set bank and number (3 bytes, when they came). Null if Common did not come.</summary>
+public async Task<byte[]?>ReadStudioSetCommonAsync()
+{
+    var data=await ReadBlockAsync(Integra7Addresses.StudioSetCommon,Integra7Addresses.StudioSetCommonSize,300);
+    if(data==null)return null;
+    var setup=await ReadBlockAsync(Integra7Addresses.SetupStudioSet,3,300);
+    return setup==null?data:data.Concat(setup).ToArray();
+}
+///<summary>System Common: the reply time in ms and its data (null if none came).</summary>
+public async Task<(int,byte[]?)>ReadSystemCommonAsync()
+{
+    var r=await RequestAsync(Integra7Addresses.SystemCommon,Integra7Addresses.SystemCommonSize);
+    if(r.Ok)LastResponseMs=(int)r.Milliseconds;
+    return((int)r.Milliseconds,r.Ok?r.Data:null);
+}
+
 public void Dispose(){Close();requestGate.Dispose();}
 }
