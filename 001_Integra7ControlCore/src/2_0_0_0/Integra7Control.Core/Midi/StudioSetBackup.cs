@@ -88,6 +88,6 @@ public static class StudioSetBackup
 
     /// <summary>Where backups are offered by default.</summary>
     public static string DefaultFolder() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create),
             "Integra7Control Backups");
 }
