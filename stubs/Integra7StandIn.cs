@@ -68,6 +68,15 @@ public sealed class Integra7StandIn
         }
     }
 
+    /// <summary>Test hook: delivers a SysEx (F0..F7) the module would never make, such as a reply
+    /// with a bad checksum or a wrong length, to every listening InputDevice.</summary>
+    public void Deliver(byte[] sysEx)
+    {
+        InputDevice[] ears;
+        lock (gate) ears = [.. listeners];
+        foreach (var input in ears) input.Deliver(new NormalSysExEvent(sysEx[1..]));
+    }
+
     internal void Listen(InputDevice input, bool on)
     {
         lock (gate)
