@@ -499,6 +499,7 @@ public partial class MainWindow : Window, IStudioSetHost
             onShow: (msb, lsb) => ShowBank(msb, lsb),
             onPlayAll: async (msb, lsb) => // show the bank, then play it
             {
+                await StopListAsync(); // a list already playing ends first, or both would play at once
                 ShowBank(msb, lsb);
                 await PlayListAsync();
             });
