@@ -572,7 +572,6 @@ public partial class MainWindow : Window, IStudioSetHost
         TileGrid.IsVisible = show;
         ListPanel.IsVisible = !show;
         ListHeader.IsVisible = !show;
-        ListTitle.IsVisible = !show;
     }
 
     /// <summary>Filter the tone list by the selected banks + family category + search words
