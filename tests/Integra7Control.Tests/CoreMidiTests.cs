@@ -6,11 +6,9 @@ namespace Integra7Control.Tests;
 /// <summary>The core's MIDI classes straight against the stand-in INTEGRA-7, no windows.</summary>
 public class CoreMidiTests
 {
-    private static Integra7StandIn Module => Integra7StandIn.Instance;
-
     private static Integra7Midi OpenMidi()
     {
-        Module.Reset();
+        Ui.Module.Reset();
         var midi = new Integra7Midi();
         Assert.Null(midi.Open(Integra7StandIn.PortName, Integra7StandIn.PortName));
         return midi;
@@ -19,7 +17,7 @@ public class CoreMidiTests
     [Fact]
     public async Task Lists_and_opens_the_INTEGRA_7_ports_by_name_and_reads_back_what_it_wrote()
     {
-        Module.Reset();
+        Ui.Module.Reset();
         Assert.Contains("INTEGRA-7", Integra7Midi.GetOutputNames());
         Assert.Contains("INTEGRA-7", Integra7Midi.GetInputNames());
         using var midi = new Integra7Midi();
@@ -64,7 +62,7 @@ public class CoreMidiTests
         async Task<Integra7Midi.Reply> Answer(byte[] reply)
         {
             var request = midi.RequestAsync(at, 4, 2000);
-            Module.Deliver(reply);
+            Ui.Module.Deliver(reply);
             return await request;
         }
         var badSum = StudioSetBackup.BuildDT1(0x10, at, [1, 2, 3, 4]);
@@ -136,11 +134,11 @@ public class CoreMidiTests
         ];
         foreach (var play in players)
         {
-            Module.Reset();
+            Ui.Module.Reset();
             using var cancel = new CancellationTokenSource(400);
             Assert.Null(await play(cancel.Token));
             Assert.True(cancel.IsCancellationRequested);   // stopped by the cancel, not by its end
-            var sent = Module.Received.Select(m => m.Bytes).ToList();
+            var sent = Ui.Since(0);
             Assert.Contains(sent, m => m[0] == 0x92 && m[2] > 0);   // a note on, channel 3
             Assert.All(sent, m => Assert.Equal(2, m[0] & 0x0F));    // and nothing on any other
             Assert.Equal([0xB2, 123, 0], sent[^1]);                 // all notes off at the end

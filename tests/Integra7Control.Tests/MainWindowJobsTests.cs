@@ -17,19 +17,7 @@ namespace Integra7Control.Tests;
 /// expansion slots, styles, panic, about and version history.</summary>
 public class MainWindowJobsTests
 {
-    private static List<byte[]> Since(int from) => Ui.Module.Received.Skip(from).Select(m => m.Bytes).ToList();
-
     private static bool Has(List<byte[]> messages, params byte[] bytes) => messages.Any(m => m.SequenceEqual(bytes));
-
-    /// <summary>Types in the search box (the box tells of the change a moment later).</summary>
-    private static void Search(MainWindow w, string text)
-    {
-        w.SearchBox.Text = text;
-        Dispatcher.UIThread.RunJobs();
-    }
-
-    /// <summary>The Back button (not "Backup &amp; Restore...").</summary>
-    private static void Back(MainWindow w) => Ui.Click(Ui.All<Button>(w).Single(b => b.Content as string == "Back"));
 
     private static List<ToneRow> Rows(MainWindow w) => w.ToneList.ItemsSource!.Cast<ToneRow>().ToList();
 
@@ -51,15 +39,7 @@ public class MainWindowJobsTests
         var grid = typeof(CategoryGrid);
         var tiles = (List<CategoryGrid.Tile>)grid.GetField("tiles", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w.TileGrid)!;
         var bounds = (List<Rect>)grid.GetField("tileBounds", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!.GetValue(w.TileGrid)!;
-        var at = w.TileGrid.TranslatePoint(bounds[tiles.FindIndex(t => t.Name == name)].Center, w)!.Value;
-        w.MouseDown(at, MouseButton.Left);
-        w.MouseUp(at, MouseButton.Left);
-    }
-
-    private static async Task<Window> DialogAsync(Window owner, string title)
-    {
-        await Ui.UntilAsync(() => Ui.Open<Window>(owner).Any(d => d.Title == title));
-        return Ui.Open<Window>(owner).Last(d => d.Title == title);
+        Ui.ClickAt(w, w.TileGrid, bounds[tiles.FindIndex(t => t.Name == name)].Center);
     }
 
     [AvaloniaFact]
@@ -80,7 +60,7 @@ public class MainWindowJobsTests
         Ui.Click(w, "Read Parts");
         await Ui.UntilAsync(() => w.PartsStatus.Text?.StartsWith("No reply from the Integra-7") == true, 60000);
 
-        Assert.Contains(Since(from), m => m[0] == 0xF0 && m[1] == 0x41 && m[2] == 0x11);   // Device ID 18 on the wire
+        Assert.Contains(Ui.Since(from), m => m[0] == 0xF0 && m[1] == 0x41 && m[2] == 0x11);   // Device ID 18 on the wire
         var s = WorkbenchSettings.Load(out _);
         Assert.Equal((18, 5, 3, "INTEGRA-7"), (s.DeviceId, s.PartChannel, s.StudioSetChannel, s.MidiOut));
         w.Close();
@@ -105,7 +85,7 @@ public class MainWindowJobsTests
         Assert.Equal(pianos.Select(r => r.Name), Rows(w).Select(r => r.Name));
 
         // A word not in the family: the empty-list message, and its button searches every tone.
-        Search(w, "violin");
+        await Ui.SearchAsync(w, "violin");
         Assert.True(w.EmptyListPanel.IsVisible);
         Assert.Equal("No tones in Pianos match \"violin\".", w.EmptyListText.Text);
         Ui.Click(w.SearchAllButton);
@@ -122,7 +102,7 @@ public class MainWindowJobsTests
         Assert.All(Rows(w), r => Assert.Equal("93:1", r.Bank));
         Assert.EndsWith("SRX-02  Concert Piano   (" + Rows(w).Count + ")", w.ListTitle.Text);
 
-        Back(w);
+        Ui.Click(w, "Back");
         w.BankBox.SelectedIndex = 0;
         ClickTile(w, "Organs & Accordions");
         w.CategoryBox.SelectedItem = "Accordion/Harmonica";
@@ -136,28 +116,28 @@ public class MainWindowJobsTests
     {
         var w = await Ui.StartAsync();
         w.PartBox.SelectedIndex = 2;                       // Part channel 3
-        Search(w, "Full Grand");
+        await Ui.SearchAsync(w, "Full Grand");
         w.SearchBox.Focus();
         var from = Ui.Module.Received.Count;
         w.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);   // from the search box into the list: Send on Select
-        var sent = Since(from);
+        var sent = Ui.Since(from);
         Assert.True(Has(sent, 0xB2, 0, 89) && Has(sent, 0xB2, 32, 64) && Has(sent, 0xC2, 0), "Full Grand 1 on channel 3");
         w.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);   // and down the list
-        Assert.True(Has(Since(from), 0xC2, 1), "Full Grand 2");
+        Assert.True(Has(Ui.Since(from), 0xC2, 1), "Full Grand 2");
 
         Ui.Click(RowButton(w, 0, "send"));
         Assert.Contains("Full Grand 1", w.RecentBox.SelectedItem!.ToString());
         w.RecentBox.SelectedIndex = 1;
         from = Ui.Module.Received.Count;
         Ui.Click(w, "Send Recent");
-        Assert.True(Has(Since(from), 0xC2, 1), "Send Recent sends Full Grand 2 again");
+        Assert.True(Has(Ui.Since(from), 0xC2, 1), "Send Recent sends Full Grand 2 again");
 
         // A Studio Set goes out on the Studio Set channel (16), and the parts are read again.
-        Back(w);
+        Ui.Click(w, "Back");
         ClickTile(w, "Studio Sets");
         from = Ui.Module.Received.Count;
         Ui.Click(RowButton(w, Rows(w).FindIndex(r => r.Name == "Pop Band"), "send"));
-        sent = Since(from);
+        sent = Ui.Since(from);
         Assert.True(Has(sent, 0xBF, 0, 85) && Has(sent, 0xBF, 32, 0) && Has(sent, 0xCF, 1), "Studio Set 2 on channel 16");
         Assert.Equal(new byte[] { 85, 0, 1 }, Ui.Module.Read([0x01, 0x00, 0x00, 0x04], 3));
         // Studio Set 2 is all new in the stand-in: read again, part 2 now shows channel 1.
@@ -169,12 +149,12 @@ public class MainWindowJobsTests
     public async Task A_row_star_lists_the_tone_under_Favourites_and_keeps_it_in_the_settings()
     {
         var w = await Ui.StartAsync();
-        Search(w, "Violin");
+        await Ui.SearchAsync(w, "Violin");
         Ui.Click(RowButton(w, 0, "star"));
         Assert.Equal("★", Rows(w)[0].Star);
         Assert.Equal(["89:64:44"], WorkbenchSettings.Load(out _).Favourites);
 
-        Back(w);
+        Ui.Click(w, "Back");
         ClickTile(w, "Favourites");
         Assert.Equal("Favourites   (1)", w.ListTitle.Text);
         Ui.Click(RowButton(w, 0, "star"));
@@ -186,9 +166,9 @@ public class MainWindowJobsTests
     public async Task A_saved_patch_is_named_sent_from_both_places_and_deleted()
     {
         var w = await Ui.StartAsync();
-        Search(w, "Cello");
+        await Ui.SearchAsync(w, "Cello");
         Ui.Click(RowButton(w, 0, "save"));
-        var prompt = await DialogAsync(w, "Name the Patch");
+        var prompt = await Ui.DialogAsync(w, "Name the Patch");
         Ui.All<TextBox>(prompt).Single().Text = "  My Cello ";
         Ui.Click(prompt, "OK");
         await Ui.UntilAsync(() => WorkbenchSettings.Load(out _).SavedPatches.Count == 1);
@@ -197,15 +177,15 @@ public class MainWindowJobsTests
 
         var from = Ui.Module.Received.Count;
         Ui.Click(w, "Send Saved");
-        Assert.True(Has(Since(from), 0xC0, 45));
+        Assert.True(Has(Ui.Since(from), 0xC0, 45));
         Ui.Click(w, "Saved Patches...");
         var window = Assert.Single(Ui.Open<SavedPatchesWindow>(w));
         from = Ui.Module.Received.Count;
         Ui.Click(window, "Send");
-        Assert.True(Has(Since(from), 0xB0, 0, 89) && Has(Since(from), 0xC0, 45));
+        Assert.True(Has(Ui.Since(from), 0xB0, 0, 89) && Has(Ui.Since(from), 0xC0, 45));
 
         Ui.Click(w, "Delete Saved");
-        Ui.Click(await DialogAsync(w, "Confirm Delete"), "Yes");
+        await Ui.AnswerAsync(w, "Yes", "Confirm Delete");
         await Ui.UntilAsync(() => WorkbenchSettings.Load(out _).SavedPatches.Count == 0);
         Assert.Contains("No saved patches yet.", Ui.All<TextBlock>(window).Select(t => t.Text));
         w.Close();
@@ -215,11 +195,11 @@ public class MainWindowJobsTests
     public async Task An_empty_patch_name_saves_nothing_and_No_deletes_nothing()
     {
         var w = await Ui.StartAsync();
-        Search(w, "Cello");
+        await Ui.SearchAsync(w, "Cello");
         foreach (var name in new[] { "   ", "Cello" })
         {
             Ui.Click(RowButton(w, 0, "save"));
-            var prompt = await DialogAsync(w, "Name the Patch");
+            var prompt = await Ui.DialogAsync(w, "Name the Patch");
             Ui.All<TextBox>(prompt).Single().Text = name;
             Ui.Click(prompt, "OK");
             await Ui.UntilAsync(() => !Ui.Open<Window>(w).Contains(prompt));
@@ -229,8 +209,7 @@ public class MainWindowJobsTests
         Ui.Click(w, "Saved Patches...");
         var window = Ui.Open<SavedPatchesWindow>(w).Single();
         Ui.Click(window, "Delete");
-        Ui.Click(await DialogAsync(window, "Confirm Delete"), "No");
-        await Ui.IdleAsync();
+        await Ui.AnswerAsync(window, "No", "Confirm Delete");
         Assert.Single(WorkbenchSettings.Load(out _).SavedPatches);
         Assert.Contains(Ui.All<TextBlock>(window), t => t.Text == "Cello");
         w.Close();
@@ -239,17 +218,11 @@ public class MainWindowJobsTests
     [AvaloniaFact]
     public async Task Saved_patches_stop_at_256()
     {
-        TestSetup.Fresh();
-        var full = new WorkbenchSettings { ShowVersionHistoryOnStartup = false };
-        full.SavedPatches.AddRange(Enumerable.Range(0, 256).Select(i => new SavedPatch { Msb = 89, Lsb = 64, Patch = 1, Name = "P" + i }));
-        full.Save();
-        var w = new MainWindow();
-        w.Show();
-        Search(w, "Cello");
+        var w = await Ui.StartWithAsync(s =>
+            s.SavedPatches.AddRange(Enumerable.Range(0, 256).Select(i => new SavedPatch { Msb = 89, Lsb = 64, Patch = 1, Name = "P" + i })));
+        await Ui.SearchAsync(w, "Cello");
         Ui.Click(RowButton(w, 0, "save"));
-        var message = await DialogAsync(w, "Saved Patches Full");
-        Ui.Click(message, "OK");
-        await Ui.IdleAsync();
+        await Ui.AnswerAsync(w, "OK", "Saved Patches Full");
         Assert.Empty(Ui.Open<Window>(w).Where(d => d.Title == "Name the Patch"));
         Assert.Equal(256, WorkbenchSettings.Load(out _).SavedPatches.Count);
         w.Close();
@@ -260,34 +233,34 @@ public class MainWindowJobsTests
     {
         var w = await Ui.StartAsync();
         Ui.Click(w, "Expansion Slots...");
-        var slots = await DialogAsync(w, "Expansion Slots");
+        var slots = await Ui.DialogAsync(w, "Expansion Slots");
         var boxes = Ui.All<ComboBox>(slots);
         boxes[0].SelectedIndex = 2;                        // SRX-02
         var from = Ui.Module.Received.Count;
         Ui.Click(slots, "Load into Integra-7");
         Assert.Equal(new byte[] { 2, 0, 0, 0 }, Ui.Module.ExpansionSlots);
-        Assert.True(Has(Since(from), 0xF0, 0x41, 0x10, 0, 0, 0x64, 0x11, 0x0F, 0, 0x30, 0, 2, 0, 0, 0, 0x3F, 0xF7));
+        Assert.True(Has(Ui.Since(from), 0xF0, 0x41, 0x10, 0, 0, 0x64, 0x11, 0x0F, 0, 0x30, 0, 2, 0, 0, 0, 0x3F, 0xF7));
         await Ui.UntilAsync(() => WorkbenchSettings.Load(out _).Slots[0] == 2);
         Assert.StartsWith("Slot A:  SRX-02", w.SlotA.Text);
 
         Ui.Click(w, "Expansion Slots...");
-        slots = await DialogAsync(w, "Expansion Slots");
+        slots = await Ui.DialogAsync(w, "Expansion Slots");
         Ui.All<ComboBox>(slots)[1].SelectedIndex = 19;     // ExPCM, recorded only
         from = Ui.Module.Received.Count;
         Ui.Click(slots, "OK");
         await Ui.UntilAsync(() => WorkbenchSettings.Load(out _).Slots.SequenceEqual([2, 19, 0, 0]));
-        Assert.DoesNotContain(Since(from), m => m[0] == 0xF0 && m[7] == 0x0F);
+        Assert.DoesNotContain(Ui.Since(from), m => m[0] == 0xF0 && m[7] == 0x0F);
 
-        Search(w, "Santoor");                      // ExSN1 is in no slot: dimmed, not sent
+        await Ui.SearchAsync(w, "Santoor");                      // ExSN1 is in no slot: dimmed, not sent
         var santoor = Assert.Single(Rows(w));
         Assert.False(santoor.IsPlayable);
         from = Ui.Module.Received.Count;
         Ui.Click(RowButton(w, 0, "send"));
-        Assert.DoesNotContain(Since(from), m => m[0] != 0xF0);
+        Assert.DoesNotContain(Ui.Since(from), m => m[0] != 0xF0);
         Assert.StartsWith("Santoor needs ExSN1", w.StatusText.Text);
-        Search(w, "Concert Piano");
+        await Ui.SearchAsync(w, "Concert Piano");
         Ui.Click(RowButton(w, 0, "send"));
-        Assert.True(Has(Since(from), 0xB0, 0, 93) && Has(Since(from), 0xB0, 32, 1));
+        Assert.True(Has(Ui.Since(from), 0xB0, 0, 93) && Has(Ui.Since(from), 0xB0, 32, 1));
         w.Close();
     }
 
@@ -296,14 +269,14 @@ public class MainWindowJobsTests
     {
         var w = await Ui.StartAsync();
         w.OutBox.SelectedItem = "(none)";
-        Search(w, "Cello");
+        await Ui.SearchAsync(w, "Cello");
         var from = Ui.Module.Received.Count;
         Ui.Click(RowButton(w, 0, "send"));
-        Assert.DoesNotContain(Since(from), m => m[0] != 0xF0);
+        Assert.DoesNotContain(Ui.Since(from), m => m[0] != 0xF0);
         Assert.StartsWith("No MIDI Out is open", w.StatusText.Text);
 
         Ui.Click(w, "Expansion Slots...");
-        var slots = await DialogAsync(w, "Expansion Slots");
+        var slots = await Ui.DialogAsync(w, "Expansion Slots");
         Assert.False(Ui.Button(slots, "Load into Integra-7").IsEnabled);
         Ui.Click(slots, "Cancel");
         w.Close();
@@ -330,8 +303,8 @@ public class MainWindowJobsTests
         var w = await Ui.StartAsync();
         var from = Ui.Module.Received.Count;
         Ui.Click(w, "Panic");
-        await Ui.UntilAsync(() => Since(from).Count >= 48);
-        var sent = Since(from);
+        await Ui.UntilAsync(() => Ui.Since(from).Count >= 48);
+        var sent = Ui.Since(from);
         for (byte c = 0; c < 16; c++)
             Assert.True(Has(sent, (byte)(0xB0 | c), 64, 0) && Has(sent, (byte)(0xB0 | c), 123, 0) && Has(sent, (byte)(0xB0 | c), 120, 0));
         w.Close();
@@ -359,7 +332,7 @@ public class MainWindowJobsTests
             Assert.Equal(["https://www.harborsound.example", "https://syvevo.com"], File.ReadAllLines(log));
 
             Ui.Click(about, "Version History");
-            var history = await DialogAsync(w, "Roland Integra-7 Workbench - Version History");
+            var history = await Ui.DialogAsync(w, "Roland Integra-7 Workbench - Version History");
             Assert.Empty(Ui.Open<AboutWindow>(w));
             Assert.Contains("Version 2.0.0 - November 1, 2026", Ui.All<TextBox>(history).Single().Text);
             Ui.Click(history, "Close");

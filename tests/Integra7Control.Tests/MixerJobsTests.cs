@@ -1,13 +1,10 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
-using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
 using Integra7Control.App.Controls;
 using Integra7Control.App.Views;
-using Melanchall.DryWetMidi.Core;
-using Melanchall.DryWetMidi.Multimedia;
 
 namespace Integra7Control.Tests;
 
@@ -28,22 +25,13 @@ public class MixerJobsTests
     static async Task<T> OpenedAsync<T>(Window owner, Action click) where T : Window
     {
         click();
-        await Ui.UntilAsync(() => Ui.Open<T>(owner).Count == 1);
-        var opened = Ui.Open<T>(owner).Single();
+        var opened = await Ui.DialogAsync<T>(owner);
         await Ui.UntilAsync(() => !Says(opened, "Reading"));   // it reads its values on opening
         return opened;
     }
 
     /// <summary>A key pressed on a fader or knob that has the focus.</summary>
     static void Press(Control c, Key key) => c.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = key });
-
-    /// <summary>What another program would put into the module: one DT1.</summary>
-    static void Poke(byte[] address, params byte[] data)
-    {
-        byte[] body = [.. address, .. data];
-        var sum = (byte)((128 - body.Sum(b => b) % 128) % 128);
-        OutputDevice.GetByName("INTEGRA-7").SendEvent(new NormalSysExEvent([0x41, 0x10, 0x00, 0x00, 0x64, 0x12, .. body, sum, 0xF7]));
-    }
 
     static Task Written(byte[] address, int offset, params byte[] expected) =>
         Ui.UntilAsync(() => Ui.Module.Read(address, offset + expected.Length)[offset..].SequenceEqual(expected));
@@ -78,7 +66,7 @@ public class MixerJobsTests
         Ui.Click(confirm, "Reset");
         await Written(Part(5), 9, MixerWindow.ResetLevel, 64);
 
-        Poke([0x18, 0x00, 0x23, 0x09], 77);
+        Ui.Poke([0x18, 0x00, 0x23, 0x09], 77);
         Ui.Click(m, "Read from");
         await Ui.UntilAsync(() => faders[3].Value == 77);
     }
@@ -87,7 +75,7 @@ public class MixerJobsTests
     public async Task Part_EQ_and_Master_EQ_read_and_write_their_blocks()
     {
         var w = await Ui.StartAsync();
-        Poke([0x18, 0x00, 0x51, 0x00], 1, 1, 20, 3, 15, 2, 1, 15);
+        Ui.Poke([0x18, 0x00, 0x51, 0x00], 1, 1, 20, 3, 15, 2, 1, 15);
         var m = await OpenMixerAsync(w);
         var eq = await OpenedAsync<PartEqWindow>(w, () => Ui.Click(Ui.All<Button>(m).Where(b => "EQ".Equals(b.Content)).ElementAt(1)));
         Assert.True(Ui.All<CheckBox>(eq).Single().IsChecked);
@@ -111,8 +99,8 @@ public class MixerJobsTests
     public async Task Part_settings_write_tuning_play_and_the_tone_name_but_not_an_empty_name()
     {
         var w = await Ui.StartAsync();
-        Poke([0x18, 0x00, 0x20, 0x06], 89, 64, 0);       // part 1 holds an SN-A tone
-        Poke([0x19, 0x02, 0x00, 0x00], "Old Name    "u8.ToArray());
+        Ui.Poke([0x18, 0x00, 0x20, 0x06], 89, 64, 0);       // part 1 holds an SN-A tone
+        Ui.Poke([0x19, 0x02, 0x00, 0x00], "Old Name    "u8.ToArray());
         var m = await OpenMixerAsync(w);
         Ui.Click(m, "Read from");
         await Ui.UntilAsync(() => Ui.All<TextBlock>(w.PartsLeft).Any(t => t.Text == "89:64"));
@@ -172,12 +160,10 @@ public class MixerJobsTests
         await Written(Part(2), 31, 12, 0, 110, 110, 0, 20);
 
         var bar = Ui.All<KeyRangeBar>(s)[1 + 3];     // the first is the keyboard header
-        var at = bar.TranslatePoint(new Point(60.5 * bar.Bounds.Width / 128, bar.Bounds.Height / 2), s)!.Value;
-        s.MouseDown(at, MouseButton.Left);
-        s.MouseUp(at, MouseButton.Left);
+        Ui.ClickAt(s, bar, new Point(60.5 * bar.Bounds.Width / 128, bar.Bounds.Height / 2));
         await Written(Part(3), 29, 0, 60);
 
-        Poke([0x18, 0x00, 0x29, 0x1F], 5);           // part 10's key fade, changed on the module
+        Ui.Poke([0x18, 0x00, 0x29, 0x1F], 5);           // part 10's key fade, changed on the module
         Ui.Click(s, "Read from");                    // reading the parts leaves the part last clicked alone
         await Ui.UntilAsync(() => Says(s, "Read 16"));
         Ui.Click(s, "Full Range");

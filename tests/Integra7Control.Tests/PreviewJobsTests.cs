@@ -10,20 +10,6 @@ namespace Integra7Control.Tests;
 /// <summary>Jobs 5, 6, 9 and 10: previews, Play Entire List, Single Patch and Sound Banks.</summary>
 public class PreviewJobsTests
 {
-    /// <summary>Starts the program with a settings file already holding these options (as a user who set them before).</summary>
-    private static async Task<MainWindow> StartWithAsync(Action<WorkbenchSettings> edit)
-    {
-        TestSetup.Fresh();
-        var s = WorkbenchSettings.Load(out _);
-        s.ShowVersionHistoryOnStartup = false;
-        edit(s);
-        s.Save();
-        var w = new MainWindow();
-        w.Show();
-        await Ui.UntilAsync(() => w.PartsStatus.Text?.StartsWith("Read ") == true);
-        return w;
-    }
-
     private static void QuickScale(WorkbenchSettings s)
     {
         s.PreviewMode = WorkbenchSettings.PreviewModeScale;
@@ -31,17 +17,9 @@ public class PreviewJobsTests
         s.PreviewDelay = 20;
     }
 
-    private static async Task SearchAsync(MainWindow w, string text)
-    {
-        w.SearchBox.Text = text;
-        await Ui.IdleAsync();
-    }
-
     /// <summary>The ▶ button on the list row of the tone with this name.</summary>
     private static Button Play(MainWindow w, string name) => w.ToneList.GetVisualDescendants().OfType<Button>()
         .First(b => b.Classes.Contains("play") && b.DataContext is ToneRow r && r.Tone.Name == name);
-
-    private static List<byte[]> Since(int from) => Ui.Module.Received.Skip(from).Select(m => m.Bytes).ToList();
 
     private static List<int> NotesOn(List<byte[]> sent, int channel) =>
         sent.Where(b => b[0] == (0x90 | (channel - 1)) && b[2] > 0).Select(b => (int)b[1]).ToList();
@@ -63,22 +41,22 @@ public class PreviewJobsTests
         var saved = WorkbenchSettings.Load(out _);
         Assert.Equal((0, 4, 20), (saved.PreviewMode, saved.PreviewNotes, saved.PreviewDelay));
 
-        await SearchAsync(w, "Full Grand 1");
+        await Ui.SearchAsync(w, "Full Grand 1");
         int from = Ui.Module.Received.Count;
         Ui.Click(Play(w, "Full Grand 1"));
         Assert.True(w.IsPreviewing);
         await Ui.UntilAsync(() => !w.IsPreviewing);
-        var sent = Since(from);
+        var sent = Ui.Since(from);
         Assert.Equal(new byte[] { 0xC2, 0 }, sent.First(b => b[0] == 0xC2)); // the tone first, on channel 3
         Assert.Equal([58, 59, 60, 61, 62], NotesOn(sent, 3));
 
         Ui.All<RadioButton>(options)[0].IsChecked = true; // the phrase lasts ~3 s: stop it
         from = Ui.Module.Received.Count;
         Ui.Click(Play(w, "Full Grand 1"));
-        await Ui.UntilAsync(() => NotesOn(Since(from), 3).Count > 0);
+        await Ui.UntilAsync(() => NotesOn(Ui.Since(from), 3).Count > 0);
         Ui.Click(Play(w, "Full Grand 1"));
         await Ui.UntilAsync(() => !w.IsPreviewing);
-        Assert.True(AllNotesOff(Since(from), 3));
+        Assert.True(AllNotesOff(Ui.Since(from), 3));
         Assert.Equal(WorkbenchSettings.PreviewModePhrase, WorkbenchSettings.Load(out _).PreviewMode);
     }
 
@@ -89,35 +67,35 @@ public class PreviewJobsTests
         string file = Path.Combine(Path.GetTempPath(), "preview-own-" + Environment.ProcessId + ".mid");
         File.WriteAllBytes(file, [0x4D, 0x54, 0x68, 0x64, 0, 0, 0, 6, 0, 0, 0, 1, 0, 96,
             0x4D, 0x54, 0x72, 0x6B, 0, 0, 0, 12, 0, 0x94, 70, 100, 48, 0x84, 70, 0, 0, 0xFF, 0x2F, 0]);
-        var w = await StartWithAsync(s => { s.PreviewMode = WorkbenchSettings.PreviewModeUserFile; s.PreviewUserFile = file; });
+        var w = await Ui.StartWithAsync(s => { s.PreviewMode = WorkbenchSettings.PreviewModeUserFile; s.PreviewUserFile = file; });
 
-        await SearchAsync(w, "Full Grand 1");
+        await Ui.SearchAsync(w, "Full Grand 1");
         int from = Ui.Module.Received.Count;
         Ui.Click(Play(w, "Full Grand 1"));
         await Ui.UntilAsync(() => !w.IsPreviewing);
-        Assert.Equal([70], NotesOn(Since(from), 1));
+        Assert.Equal([70], NotesOn(Ui.Since(from), 1));
 
         Ui.Click(w, "Preview Options");
         var radios = Ui.All<RadioButton>(Assert.Single(Ui.Open<PreviewOptionsWindow>(w)));
         radios[2].IsChecked = true; // the piano loop; a drum kit takes the drum loop
         foreach (var (name, firstNote) in new[] { ("Full Grand 1", 72), ("Pop Kit 1", 49) })
         {
-            await SearchAsync(w, name);
+            await Ui.SearchAsync(w, name);
             from = Ui.Module.Received.Count;
             Ui.Click(Play(w, name));
-            await Ui.UntilAsync(() => NotesOn(Since(from), 1).Count > 0);
-            Assert.Equal(firstNote, NotesOn(Since(from), 1)[0]);
+            await Ui.UntilAsync(() => NotesOn(Ui.Since(from), 1).Count > 0);
+            Assert.Equal(firstNote, NotesOn(Ui.Since(from), 1)[0]);
             Ui.Click(Play(w, name));
             await Ui.UntilAsync(() => !w.IsPreviewing);
-            Assert.True(AllNotesOff(Since(from), 1));
+            Assert.True(AllNotesOff(Ui.Since(from), 1));
         }
     }
 
     [AvaloniaFact]
     public async Task Own_file_that_cannot_be_read_says_so()
     {
-        var w = await StartWithAsync(s => { s.PreviewMode = WorkbenchSettings.PreviewModeUserFile; s.PreviewUserFile = "/nowhere/gone.mid"; });
-        await SearchAsync(w, "Full Grand 1");
+        var w = await Ui.StartWithAsync(s => { s.PreviewMode = WorkbenchSettings.PreviewModeUserFile; s.PreviewUserFile = "/nowhere/gone.mid"; });
+        await Ui.SearchAsync(w, "Full Grand 1");
         Ui.Click(Play(w, "Full Grand 1"));
         await Ui.UntilAsync(() => !w.IsPreviewing);
         Assert.StartsWith("Could not read gone.mid", w.StatusText.Text);
@@ -129,24 +107,24 @@ public class PreviewJobsTests
         var w = await Ui.StartAsync();
         w.PreviewOnSelectBox.IsChecked = true;
         Assert.True(WorkbenchSettings.Load(out _).PreviewOnSelect);
-        await SearchAsync(w, "Full Grand 1");
+        await Ui.SearchAsync(w, "Full Grand 1");
         int from = Ui.Module.Received.Count;
         w.ToneList.SelectedIndex = 0; // by keyboard
-        await Ui.UntilAsync(() => NotesOn(Since(from), 1).Count > 0);
+        await Ui.UntilAsync(() => NotesOn(Ui.Since(from), 1).Count > 0);
         w.ToneList.RaiseEvent(new KeyEventArgs { RoutedEvent = InputElement.KeyDownEvent, Key = Key.Space });
         await Ui.UntilAsync(() => !w.IsPreviewing);
-        Assert.True(AllNotesOff(Since(from), 1));
+        Assert.True(AllNotesOff(Ui.Since(from), 1));
     }
 
     [AvaloniaFact]
     public async Task Play_entire_list_sends_and_previews_each_tone_and_the_button_stops_it()
     {
-        var w = await StartWithAsync(s => { QuickScale(s); s.PreviewDelay = 60; });
-        await SearchAsync(w, "Full Grand");
+        var w = await Ui.StartWithAsync(s => { QuickScale(s); s.PreviewDelay = 60; });
+        await Ui.SearchAsync(w, "Full Grand");
         int from = Ui.Module.Received.Count;
         Ui.Click(w, "Play Entire List");
-        await Ui.UntilAsync(() => Since(from).Count(b => b[0] == 0xC0) == 2 && !w.IsPreviewing);
-        var sent = Since(from);
+        await Ui.UntilAsync(() => Ui.Since(from).Count(b => b[0] == 0xC0) == 2 && !w.IsPreviewing);
+        var sent = Ui.Since(from);
         Assert.Equal([0, 1], sent.Where(b => b[0] == 0xC0).Select(b => (int)b[1]));
         int second = sent.FindIndex(b => b.SequenceEqual(new byte[] { 0xC0, 1 }));
         Assert.Equal(5, NotesOn(sent[..second], 1).Count);
@@ -154,12 +132,12 @@ public class PreviewJobsTests
 
         from = Ui.Module.Received.Count;
         Ui.Click(w, "Play Entire List");
-        await Ui.UntilAsync(() => NotesOn(Since(from), 1).Count > 0);
+        await Ui.UntilAsync(() => NotesOn(Ui.Since(from), 1).Count > 0);
         Ui.Click(w, "Play Entire List");
         await Ui.IdleAsync(600);
         Assert.False(w.IsPreviewing);
-        Assert.True(AllNotesOff(Since(from), 1));
-        Assert.Single(Since(from), b => b[0] == 0xC0); // the second tone never came
+        Assert.True(AllNotesOff(Ui.Since(from), 1));
+        Assert.Single(Ui.Since(from), b => b[0] == 0xC0); // the second tone never came
     }
 
     private static Grid BankRow(SoundBanksWindow banks, string bank) => Ui.All<Grid>(banks)
@@ -168,7 +146,7 @@ public class PreviewJobsTests
     [AvaloniaFact]
     public async Task Sound_banks_show_lists_one_bank_and_play_all_plays_it()
     {
-        var w = await StartWithAsync(QuickScale);
+        var w = await Ui.StartWithAsync(QuickScale);
         Ui.Click(w, "Sound Banks");
         var banks = Assert.Single(Ui.Open<SoundBanksWindow>(w));
         Ui.Click(BankRow(banks, "86:64"), "Show");
@@ -177,12 +155,12 @@ public class PreviewJobsTests
 
         int from = Ui.Module.Received.Count;
         Ui.Click(BankRow(banks, "88:64"), "Play All"); // a bank that is playing gives way to the next Play All
-        await Ui.UntilAsync(() => NotesOn(Since(from), 1).Count > 0);
+        await Ui.UntilAsync(() => NotesOn(Ui.Since(from), 1).Count > 0);
         from = Ui.Module.Received.Count;
         Ui.Click(BankRow(banks, "86:64"), "Play All");
-        await Ui.UntilAsync(() => Since(from).Count(b => b[0] == 0xC0) == 4 && !w.IsPreviewing);
+        await Ui.UntilAsync(() => Ui.Since(from).Count(b => b[0] == 0xC0) == 4 && !w.IsPreviewing);
         await Ui.IdleAsync(300);
-        var sent = Since(from);
+        var sent = Ui.Since(from);
         Assert.Equal([0, 1, 2, 3], sent.Where(b => b[0] == 0xC0).Select(b => (int)b[1]));
         Assert.Contains(new byte[] { 0xB0, 0, 86 }, sent);
         Assert.DoesNotContain(new byte[] { 0xB0, 0, 88 }, sent);
@@ -195,7 +173,7 @@ public class PreviewJobsTests
     [AvaloniaFact]
     public async Task Single_patch_sends_plays_and_saves_the_entered_patch_but_not_a_studio_set()
     {
-        var w = await StartWithAsync(QuickScale);
+        var w = await Ui.StartWithAsync(QuickScale);
         Ui.Click(w, "Single Patch");
         var single = Assert.Single(Ui.Open<SinglePatchWindow>(w));
         var boxes = Ui.All<NumericUpDown>(single);
@@ -203,16 +181,15 @@ public class PreviewJobsTests
 
         int from = Ui.Module.Received.Count;
         Ui.Click(single, "Send");
-        Assert.Equal([[0xB0, 0, 87], [0xB0, 32, 64], [0xC0, 4]], Since(from).Where(b => b[0] != 0xF0));
-        Assert.Empty(NotesOn(Since(from), 1));
+        Assert.Equal([[0xB0, 0, 87], [0xB0, 32, 64], [0xC0, 4]], Ui.Since(from).Where(b => b[0] != 0xF0));
+        Assert.Empty(NotesOn(Ui.Since(from), 1));
 
         Ui.Click(single, "Play");
         await Ui.UntilAsync(() => !w.IsPreviewing);
-        Assert.Equal(5, NotesOn(Since(from), 1).Count);
+        Assert.Equal(5, NotesOn(Ui.Since(from), 1).Count);
 
         Ui.Click(single, "Save");
-        await Ui.IdleAsync();
-        var prompt = Ui.Open<Window>(w).Single(x => x.Title == "Name the Patch");
+        var prompt = await Ui.DialogAsync(w, "Name the Patch");
         Ui.All<TextBox>(prompt).Single().Text = "My EP";
         Ui.Click(prompt, "OK");
         await Ui.UntilAsync(() => WorkbenchSettings.Load(out _).SavedPatches.Any(p => p.Name == "My EP"));

@@ -7,7 +7,6 @@ using Integra7Control.App.Controls;
 using Integra7Control.App.Views;
 using Integra7Control.Core.Midi;
 using Integra7Control.Core.Settings;
-using Melanchall.DryWetMidi.Multimedia;
 
 namespace Integra7Control.Tests;
 
@@ -20,7 +19,7 @@ public class StudioSetPanelTests
         var w = await Ui.StartAsync();
         Assert.Equal(["1", "(not in sound list)", "0:0", "1"], Cells(w, 0));
 
-        Press(w, PartRow(w, 2), new Point(120, 12));
+        Ui.ClickAt(w, PartRow(w, 2), new Point(120, 12));
         Assert.Equal(3, WorkbenchSettings.Load(out _).PartChannel);
 
         await DropToneAsync(w, "Marimba", 4);                               // 89:64 patch 24
@@ -30,10 +29,10 @@ public class StudioSetPanelTests
 
         var before = Ui.Module.Received.Count;
         Ui.Click(Row(w, 4).Send);
-        Assert.Equal([[0xB4, 0, 89], [0xB4, 32, 64], [0xC4, 23]], Ui.Module.Received.Skip(before).Select(m => m.Bytes));
+        Assert.Equal([[0xB4, 0, 89], [0xB4, 32, 64], [0xC4, 23]], Ui.Since(before));
 
         Ui.Click(Row(w, 4).Play);
-        await Ui.UntilAsync(() => Ui.Module.Received.Skip(before).Any(m => m.Bytes[0] == 0x94));
+        await Ui.UntilAsync(() => Ui.Since(before).Any(b => b[0] == 0x94));
         Ui.Click(Row(w, 4).Play);
         await Ui.IdleAsync(300);
         Assert.Equal("▶", Row(w, 4).Play.Content);
@@ -43,25 +42,20 @@ public class StudioSetPanelTests
     public async Task Choosing_a_Studio_Set_selects_it_on_channel_16_and_learns_its_name_and_the_scan_learns_the_others()
     {
         var w = await Ui.StartAsync();
-        using var module = new Integra7Midi();
-        module.Open(Integra7StandIn.PortName, null);
-        foreach (var (set, name) in new[] { (2, "Second Set"), (3, "Third Set"), (1, "First Set") })
-        {
-            module.SendBankAndProgram(16, 85, 0, set);
-            module.WriteData(Integra7Addresses.StudioSetCommon, System.Text.Encoding.ASCII.GetBytes(name.PadRight(16)));
-        }
+        Ui.FrontPanelName(2, "Second Set");
+        Ui.FrontPanelName(3, "Third Set");
+        Ui.FrontPanelName(1, "First Set");
 
         var before = Ui.Module.Received.Count;
         w.StudioSetBox.SelectedIndex = 2;
         await Ui.UntilAsync(() => w.StudioSetTitle.Text == "Studio Set 3 - Third Set");
-        Assert.Equal([[0xBF, 0, 85], [0xBF, 32, 0], [0xCF, 2]], Ui.Module.Received.Skip(before).Take(3).Select(m => m.Bytes));
+        Assert.Equal([[0xBF, 0, 85], [0xBF, 32, 0], [0xCF, 2]], Ui.Since(before).Take(3));
         Assert.Equal("Third Set", WorkbenchSettings.Load(out _).StudioSetNames[2]);
         Assert.Equal(" 3   Third Set", w.StudioSetBox.SelectedItem);
 
         // Scan Studio Set Names: confirm, let it read two sets, cancel; it goes back to set 3.
         Ui.Click(w, "Scan Studio Set Names");
-        await Ui.UntilAsync(() => Ui.Open<Window>(w).Any(d => d.Title == "Scan Studio Set Names"));
-        Ui.Click(Ui.Open<Window>(w).Single(d => d.Title == "Scan Studio Set Names"), "Scan");
+        Ui.Click(await Ui.DialogAsync(w, "Scan Studio Set Names"), "Scan");
         await Ui.UntilAsync(() => Ui.All<ProgressBar>(w.OwnedWindows.Last()).FirstOrDefault()?.Value >= 2);
         Ui.Click(w.OwnedWindows.Last(), "Cancel");
         await Ui.UntilAsync(() => w.StatusText.Text?.StartsWith("Scan cancelled") == true);
@@ -85,8 +79,7 @@ public class StudioSetPanelTests
 
         // Edit Macros...: Macro 1 moves Cutoff from 64 to 110.
         Ui.Click(w.MacrosHost, "Edit Macros");
-        await Ui.UntilAsync(() => Ui.Open<MacroEditorWindow>(w).Count == 1);
-        var editor = Ui.Open<MacroEditorWindow>(w)[0];
+        var editor = await Ui.DialogAsync<MacroEditorWindow>(w);
         Ui.All<ComboBox>(editor)[0].SelectedIndex = 1 + PartControls.Cutoff;
         Ui.All<NumericUpDown>(editor)[0].Value = 64;
         Ui.All<NumericUpDown>(editor)[1].Value = 110;
@@ -104,7 +97,7 @@ public class StudioSetPanelTests
         // Resend: the part's tone (read from part 2) and the touched controls, on channel 2.
         before = Ui.Module.Received.Count;
         Ui.Click(w.PartControlsHost, "Resend");
-        Assert.Equal([[0xB1, 0, 0], [0xB1, 32, 0], [0xC1, 0]], Ui.Module.Received.Skip(before).Take(3).Select(m => m.Bytes));
+        Assert.Equal([[0xB1, 0, 0], [0xB1, 32, 0], [0xC1, 0]], Ui.Since(before).Take(3));
     }
 
     [AvaloniaFact]
@@ -118,8 +111,7 @@ public class StudioSetPanelTests
         Assert.Equal(before, Ui.Module.Received.Count);
 
         Ui.Click(w.MacrosHost, "Edit Macros");
-        await Ui.UntilAsync(() => Ui.Open<MacroEditorWindow>(w).Count == 1);
-        var editor = Ui.Open<MacroEditorWindow>(w)[0];
+        var editor = await Ui.DialogAsync<MacroEditorWindow>(w);
         Ui.All<TextBox>(editor)[0].Text = "  ";
         Ui.Click(editor, "Close");
         await Ui.IdleAsync();
@@ -129,8 +121,7 @@ public class StudioSetPanelTests
         w.MouseWheel(Centre(w, Ui.All<Knob>(w.PartControlsHost)[0]), new Vector(0, 1));
         Assert.StartsWith("No MIDI Out is open", w.StatusText.Text);
         Ui.Click(w, "Scan Studio Set Names");
-        await Ui.UntilAsync(() => Ui.Open<Window>(w).Any(d => d.Title == "Scan Studio Set Names"));
-        var message = Ui.Open<Window>(w).Single(d => d.Title == "Scan Studio Set Names");
+        var message = await Ui.DialogAsync(w, "Scan Studio Set Names");
         Assert.Contains(Ui.All<TextBlock>(message), t => t.Text?.StartsWith("Choose the INTEGRA-7 for both MIDI Out and MIDI In") == true);
         Ui.Click(message, "OK");
         Assert.Equal(before, Ui.Module.Received.Count);
@@ -140,12 +131,10 @@ public class StudioSetPanelTests
     public async Task A_part_is_reached_on_its_own_receive_channel_and_a_drop_the_module_does_not_confirm_goes_as_a_program_change()
     {
         var w = await Ui.StartAsync();
-        using var module = new Integra7Midi();
-        module.Open(Integra7StandIn.PortName, null);
-        module.WriteData([0x18, 0x00, 0x21, 0x00], [8]);                    // part 2 receives on channel 9
+        Ui.Poke([0x18, 0x00, 0x21, 0x00], 8);                               // part 2 receives on channel 9
         Ui.Click(w, "Read Parts");
         await Ui.UntilAsync(() => Cells(w, 1)[0] == "9");
-        Press(w, PartRow(w, 1), new Point(120, 12));
+        Ui.ClickAt(w, PartRow(w, 1), new Point(120, 12));
         Assert.Equal(9, WorkbenchSettings.Load(out _).PartChannel);
 
         w.DeviceIdBox.Value = 18;                                            // the module no longer answers
@@ -153,7 +142,7 @@ public class StudioSetPanelTests
         await DropToneAsync(w, "Marimba", 1);
         await Ui.UntilAsync(() => w.StatusText.Text?.Contains("as a program change on channel 9") == true);
         Assert.Equal([[0xB8, 0, 89], [0xB8, 32, 64], [0xC8, 23]],
-            Ui.Module.Received.Skip(before).Where(m => m.Bytes[0] != 0xF0).Select(m => m.Bytes));
+            Ui.Since(before).Where(b => b[0] != 0xF0));
         Assert.Equal(new byte[] { 89, 64, 23 }, Ui.Module.Read([0x18, 0x00, 0x21, 0x06], 3));
     }
 
@@ -191,11 +180,4 @@ public class StudioSetPanelTests
 
     private static string?[] Cells(MainWindow w, int part) =>
         ((Grid)PartRow(w, part).Child!).Children.OfType<TextBlock>().Skip(1).Select(t => t.Text).ToArray();
-
-    private static void Press(Window w, Control c, Point at)
-    {
-        var p = c.TranslatePoint(at, w)!.Value;
-        w.MouseDown(p, MouseButton.Left);
-        w.MouseUp(p, MouseButton.Left);
-    }
 }

@@ -3,9 +3,6 @@ using Avalonia.Headless.XUnit;
 using Integra7Control.App.Views;
 using Integra7Control.Core.Midi;
 using Integra7Control.Core.Settings;
-using Melanchall.DryWetMidi.Common;
-using Melanchall.DryWetMidi.Core;
-using Melanchall.DryWetMidi.Multimedia;
 
 namespace Integra7Control.Tests;
 
@@ -17,9 +14,9 @@ public class StudioSetsJobsTests
     public async Task User_Studio_Sets_first_number_read_names_copy_rename_select_and_delete()
     {
         var w = await Ui.StartAsync();
-        FrontPanelName(21, "Live Set");
-        FrontPanelName(22, "INIT STUDIO");
-        FrontPanelName(23, "User 4");
+        Ui.FrontPanelName(21, "Live Set");
+        Ui.FrontPanelName(22, "INIT STUDIO");
+        Ui.FrontPanelName(23, "User 4");
         var u = await OpenUserSets(w);
 
         // First number: USER1 moves to Studio Set 20 and is remembered.
@@ -29,7 +26,7 @@ public class StudioSetsJobsTests
 
         // Read Names: sets 20-27 are selected in turn; a named set is in use, INIT STUDIO and USERn are not.
         Ui.Click(u, "Read Names");
-        await Answer(u, "Read");
+        await Ui.AnswerAsync(u, "Read");
         await Ui.UntilAsync(() => Status(u) == "Names read from the Integra-7.", 20000);
         var saved = WorkbenchSettings.Load(out _);
         Assert.Equal([false, true, false, false], saved.UserStudioSets.Take(4).Select(s => s.Defined));
@@ -39,15 +36,15 @@ public class StudioSetsJobsTests
         Ui.All<ComboBox>(u).Single().SelectedIndex = 1;
         Ui.All<TextBox>(u).Single().Text = "My Set";
         Ui.Click(u, "Copy to User Set");
-        await Answer(u, "OK");
-        await Answer(u, "OK");
+        await Ui.AnswerAsync(u, "OK");
+        await Ui.AnswerAsync(u, "OK");
         await Ui.UntilAsync(() => Status(u).Contains("wasn't saved"));
         Assert.False(WorkbenchSettings.Load(out _).UserStudioSets[0].Defined);
         // ...and after the user WRITEs it on the module the window checks it and keeps it.
         Ui.Click(u, "Copy to User Set");
-        await UntilDialog(u);
+        await Ui.DialogAsync(u);
         FrontPanelWrite(20);
-        await Answer(u, "OK");
+        await Ui.AnswerAsync(u, "OK");
         await Ui.UntilAsync(() => Status(u).Contains("saved and checked"));
         saved = WorkbenchSettings.Load(out _);
         Assert.True(saved.UserStudioSets[0].Defined);
@@ -56,7 +53,7 @@ public class StudioSetsJobsTests
         // Rename it.
         Ui.All<TextBox>(u).Single().Text = "Renamed";
         Ui.Click(u, "Rename");
-        await Answer(u, "OK");
+        await Ui.AnswerAsync(u, "OK");
         await Ui.UntilAsync(() => Status(u).EndsWith("is \"Renamed\"."));
         Assert.Equal("Renamed", Ascii(Ui.Module.Read(Name, 16)));
         Assert.Equal("Renamed", WorkbenchSettings.Load(out _).UserStudioSets[0].Name);
@@ -70,8 +67,8 @@ public class StudioSetsJobsTests
         // Delete: USER1 is empty again and Studio Set 20 is named USER1.
         u = await OpenUserSets(w);
         Ui.Click(u, "Delete");
-        await Answer(u, "Delete");
-        await Answer(u, "OK");
+        await Ui.AnswerAsync(u, "Delete");
+        await Ui.AnswerAsync(u, "OK");
         await Ui.UntilAsync(() => Status(u).Contains("USER1 deleted"));
         Assert.False(WorkbenchSettings.Load(out _).UserStudioSets[0].Defined);
         Assert.Equal("USER1", Ascii(Ui.Module.Read(Name, 16)));
@@ -86,9 +83,8 @@ public class StudioSetsJobsTests
         var u = await OpenUserSets(w);
         var before = Ui.Module.Received.Count;
         Ui.Click(u, "Read Names");
-        await UntilDialog(u);
-        Assert.Contains("MIDI In", Ui.All<TextBlock>(Ui.Open<Window>(u).Single()).First().Text);
-        await Answer(u, "OK");
+        Assert.Contains("MIDI In", Ui.All<TextBlock>(await Ui.DialogAsync(u)).First().Text);
+        await Ui.AnswerAsync(u, "OK");
         Assert.Equal(before, Ui.Module.Received.Count);
     }
 
@@ -98,10 +94,9 @@ public class StudioSetsJobsTests
         var w = await Ui.StartAsync();
         var folder = Path.Combine(TestSetup.Home, "Backups");
         ((IStudioSetHost)w).Settings.BackupFolder = folder;
-        FrontPanelName(3, "Strings 3");
+        Ui.FrontPanelName(3, "Strings 3");
         Ui.Click(w, "Backup & Restore");
-        await Ui.UntilAsync(() => Ui.Open<BackupRestoreWindow>(w).Count == 1);
-        var b = Ui.Open<BackupRestoreWindow>(w).Single();
+        var b = await Ui.DialogAsync<BackupRestoreWindow>(w);
 
         // The current set, as one .syx of 53 DT1 blocks.
         Ui.Click(b, "Back Up Current Studio Set");
@@ -114,7 +109,7 @@ public class StudioSetsJobsTests
         var boxes = Ui.All<CheckBox>(b);
         boxes[1].IsChecked = boxes[2].IsChecked = true;
         Ui.Click(b, "Back Up Selected");
-        await Answer(b, "Back Up");
+        await Ui.AnswerAsync(b, "Back Up");
         await Ui.UntilAsync(() => Status(b).StartsWith("Saved 2 Studio Sets"), 20000);
         var run = Assert.Single(Directory.GetDirectories(folder, "Backup *"));
         Assert.Equal(["02 - Studio Set.syx", "03 - Strings 3.syx"], Directory.GetFiles(run).Select(Path.GetFileName).Order());
@@ -126,7 +121,7 @@ public class StudioSetsJobsTests
         list.SelectedItem = list.Items.Cast<object>().Single(i => i.ToString()!.StartsWith("03 - Strings 3"));
         Assert.StartsWith("Studio Set: Strings 3   (53 blocks)", Ui.All<TextBlock>(b).Single(t => t.Text?.StartsWith("Studio Set:") == true).Text);
         Ui.Click(b, "Restore Selected");
-        await Answer(b, "Restore");
+        await Ui.AnswerAsync(b, "Restore");
         await Ui.UntilAsync(() => Status(b).Contains("loaded into the current Studio Set"));
         Assert.Equal("Strings 3", Ascii(Ui.Module.Read(Name, 16)));
     }
@@ -151,8 +146,7 @@ public class StudioSetsJobsTests
         var w = await Ui.StartAsync();
         ((IStudioSetHost)w).Settings.BackupFolder = Path.Combine(TestSetup.Home, "Backups");
         Ui.Click(w, "Backup & Restore");
-        await Ui.UntilAsync(() => Ui.Open<BackupRestoreWindow>(w).Count == 1);
-        var b = Ui.Open<BackupRestoreWindow>(w).Single();
+        var b = await Ui.DialogAsync<BackupRestoreWindow>(w);
         var before = Ui.Module.Received.Count;
         Ui.Click(b, "None");
         Ui.Click(b, "Back Up Selected");
@@ -164,51 +158,18 @@ public class StudioSetsJobsTests
 
     // ------------------------------------------------------------------ helpers
 
-    private static async Task<UserStudioSetsWindow> OpenUserSets(MainWindow w)
+    private static Task<UserStudioSetsWindow> OpenUserSets(MainWindow w)
     {
         Ui.Click(w, "User Studio Sets");
-        await Ui.UntilAsync(() => Ui.Open<UserStudioSetsWindow>(w).Count == 1);
-        return Ui.Open<UserStudioSetsWindow>(w).Single();
+        return Ui.DialogAsync<UserStudioSetsWindow>(w);
     }
 
     /// <summary>The window's status line: the last wrapping TextBlock before Close.</summary>
     private static string Status(Window owner) =>
         Ui.All<TextBlock>(owner).Last(t => t.TextWrapping == Avalonia.Media.TextWrapping.Wrap).Text ?? "";
 
-    private static Task UntilDialog(Window owner) => Ui.UntilAsync(() => Ui.Open<Window>(owner).Count > 0);
-
-    /// <summary>Waits for the owned dialog and clicks its button.</summary>
-    private static async Task Answer(Window owner, string button)
-    {
-        await UntilDialog(owner);
-        Ui.Click(Ui.Open<Window>(owner).Single(), button);
-        await Ui.IdleAsync();
-    }
-
     private static string Ascii(byte[] b) => Integra7Addresses.Ascii(b, 0, b.Length);
 
-    /// <summary>What a user does on the module itself: selects Studio Set n (bank 85/0, channel 16).</summary>
-    private static void FrontPanelSelect(OutputDevice port, int number)
-    {
-        port.SendEvent(new ControlChangeEvent((SevenBitNumber)0, (SevenBitNumber)85) { Channel = (FourBitNumber)15 });
-        port.SendEvent(new ControlChangeEvent((SevenBitNumber)32, (SevenBitNumber)0) { Channel = (FourBitNumber)15 });
-        port.SendEvent(new ProgramChangeEvent((SevenBitNumber)(byte)(number - 1)) { Channel = (FourBitNumber)15 });
-    }
-
-    /// <summary>Gives Studio Set n a name on the module and comes back to Studio Set 1.</summary>
-    private static void FrontPanelName(int number, string name)
-    {
-        using var port = OutputDevice.GetByName(Integra7StandIn.PortName);
-        FrontPanelSelect(port, number);
-        byte[] data = [.. name.PadRight(16).Select(c => (byte)c)];
-        byte[] body = [.. Name, .. data];
-        port.SendEvent(new NormalSysExEvent([0x41, 0x10, 0x00, 0x00, 0x64, 0x12, .. body, Integra7Midi.Checksum(body, 0, body.Length), 0xF7]));
-        FrontPanelSelect(port, 1);
-    }
-
     /// <summary>STUDIO SET WRITE on the module: the edited name is stored under Studio Set n.</summary>
-    private static void FrontPanelWrite(int number)
-    {
-        FrontPanelName(number, Ascii(Ui.Module.Read(Name, 16)));
-    }
+    private static void FrontPanelWrite(int number) => Ui.FrontPanelName(number, Ascii(Ui.Module.Read(Name, 16)));
 }
