@@ -1,8 +1,10 @@
 // A plain stand-in for the Roland INTEGRA-7 sound module, not a rebuild: the one MIDI output and
 // one MIDI input port ("INTEGRA-7") that the stand-in Melanchall.DryWetMidi ports reach. It keeps
 // a memory of 28-bit addresses (DT1 stores, RQ1 answers), the expansion slot codes, the Studio Set
-// and part program changes and an Identity reply: just what lets the project's code run. It makes
-// no sound. Tests read what it received and its memory through the public members below.
+// and part program changes and an Identity reply: just what lets the project's code run. It starts
+// on Studio Set 1, and every Studio Set starts as an initialised one (INIT STUDIO, part p on
+// channel p+1, receiving) until it is written. It makes no sound. Tests read what it received and
+// its memory through the public members below.
 using System.Diagnostics;
 using Melanchall.DryWetMidi.Core;
 
@@ -16,13 +18,14 @@ public sealed class Integra7StandIn
     /// channel message), with the time since the last Reset.</summary>
     public readonly record struct Message(byte[] Bytes, TimeSpan At);
 
-    public static Integra7StandIn Instance { get; } = new();
-
     private static readonly byte[] IdentityRequest = [0xF0, 0x7E, 0x7F, 0x06, 0x01, 0xF7];
     private static readonly byte[] IdentityReply = [0xF0, 0x7E, 0x10, 0x06, 0x02, 0x41, 0x64, 0x02, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0xF7];
     private static readonly int LoadExpansions = Key([0x0F, 0x00, 0x30, 0x00]);
     private static readonly int StudioSetSelect = Key([0x01, 0x00, 0x00, 0x04]);
     private static readonly int TemporaryFrom = Key([0x18, 0x00, 0x00, 0x00]), TemporaryTo = Key([0x1D, 0x00, 0x00, 0x00]);
+    // After the static fields above: the constructor's Reset reads them.
+    public static Integra7StandIn Instance { get; } = new();
+
     private static int PartBlock(int part) => Key([0x18, 0x00, (byte)(0x20 + part), 0x00]);
 
     private readonly object gate = new();
@@ -46,8 +49,8 @@ public sealed class Integra7StandIn
     /// <summary>count bytes of memory from a four-byte address (7 bits each).</summary>
     public byte[] Read(byte[] address, int count) { lock (gate) return ReadMemory(Key(address), count); }
 
-    /// <summary>Back to the start state: part p (0-15) on channel p+1 with its receive switch on,
-    /// nothing else in memory, no banks, slots, stored Studio Sets or received messages.</summary>
+    /// <summary>Back to the start state: Studio Set 1 chosen in the Setup (55 00 00) and holding an
+    /// initialised set, nothing else in memory, no banks, slots, stored Studio Sets or received messages.</summary>
     public void Reset()
     {
         lock (gate)
@@ -59,11 +62,8 @@ public sealed class Integra7StandIn
             Array.Clear(bankLsb);
             Array.Clear(slots);
             studioSet = 0;
-            for (var p = 0; p < 16; p++)
-            {
-                Write(PartBlock(p), (byte)p);
-                Write(PartBlock(p) + 1, 1);
-            }
+            Write(StudioSetSelect, 85);
+            InitialiseStudioSet();
             clock.Restart();
         }
     }
@@ -159,7 +159,7 @@ public sealed class Integra7StandIn
     }
 
     /// <summary>Studio Set program+1: the temporary area of the set being left is kept under its
-    /// number, and the chosen set's own copy (all zero the first time) is brought in.</summary>
+    /// number, and the chosen set's own copy (an initialised set the first time) is brought in.</summary>
     private void SelectStudioSet(byte program)
     {
         Write(StudioSetSelect, 85);
@@ -170,7 +170,21 @@ public sealed class Integra7StandIn
         studioSets[studioSet] = leaving;
         if (studioSets.TryGetValue(program, out var chosen))
             foreach (var (key, value) in chosen) memory[key] = value;
+        else InitialiseStudioSet();
         studioSet = program;
+    }
+
+    /// <summary>What an initialised Studio Set holds in the temporary area: the name INIT STUDIO and
+    /// part p (0-15) on channel p+1 with its receive switch on.</summary>
+    private void InitialiseStudioSet()
+    {
+        var name = "INIT STUDIO".PadRight(16);
+        for (var i = 0; i < 16; i++) Write(TemporaryFrom + i, (byte)name[i]);
+        for (var p = 0; p < 16; p++)
+        {
+            Write(PartBlock(p), (byte)p);
+            Write(PartBlock(p) + 1, 1);
+        }
     }
 
     private static int Key(byte[] a) => (a[0] & 0x7F) << 21 | (a[1] & 0x7F) << 14 | (a[2] & 0x7F) << 7 | (a[3] & 0x7F);

@@ -81,7 +81,7 @@ public class CoreMidiTests
     {
         using var midi = OpenMidi();
         Assert.Null(midi.SendBankAndProgram(16, 85, 0, 5));   // Studio Set 5 on the Studio Set channel
-        midi.WriteData(Integra7Addresses.StudioSetCommon, "Evening"u8.ToArray());
+        midi.WriteData(Integra7Addresses.StudioSetCommon, "Evening         "u8.ToArray());
         const int part = 5;
         midi.WriteData(Integra7Midi.Offset(Integra7Addresses.StudioSetPart(part), Integra7Addresses.PartBankMsb), [89]);
         var nameAt = Integra7Addresses.TemporaryToneNameAddress(part, 89, out var length);
@@ -103,7 +103,7 @@ public class CoreMidiTests
     public async Task A_Studio_Set_backup_reads_the_current_set_writes_the_syx_and_parses_it_back()
     {
         using var midi = OpenMidi();
-        midi.WriteData(Integra7Addresses.StudioSetCommon, "Live Set"u8.ToArray());
+        midi.WriteData(Integra7Addresses.StudioSetCommon, "Live Set        "u8.ToArray());
         midi.WriteData(Integra7Midi.Offset(Integra7Addresses.StudioSetPart(3), 6), [89, 64, 5]);
 
         var (messages, name) = await StudioSetBackup.ReadCurrentAsync(midi);

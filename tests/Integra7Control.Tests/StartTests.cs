@@ -15,6 +15,8 @@ public class StartTests
         Assert.Equal("INTEGRA-7", w.OutBox.SelectedItem);
         Assert.Equal("INTEGRA-7", w.InBox.SelectedItem);
         Assert.Equal("Connected", w.PortStatus.Text);
+        Assert.Equal("Studio Set 1 - INIT STUDIO", w.StudioSetTitle.Text);
+        Assert.DoesNotContain("not answered", w.PartsStatus.Text);
         Assert.Equal("1", w.PartsLeft.Children.OfType<Avalonia.Controls.Border>().First().Child is Avalonia.Controls.Grid g
             ? ((Avalonia.Controls.TextBlock)g.Children[1]).Text : null);
         Assert.Contains(Path.Combine(TestSetup.Home, ".config", "Tallowmere Labs", "Integra7Control Workbench"), WorkbenchSettings.FilePath);

@@ -112,7 +112,7 @@ public class StudioSetsJobsTests
         await Ui.AnswerAsync(b, "Back Up");
         await Ui.UntilAsync(() => Status(b).StartsWith("Saved 2 Studio Sets"), 20000);
         var run = Assert.Single(Directory.GetDirectories(folder, "Backup *"));
-        Assert.Equal(["02 - Studio Set.syx", "03 - Strings 3.syx"], Directory.GetFiles(run).Select(Path.GetFileName).Order());
+        Assert.Equal(["02 - INIT STUDIO.syx", "03 - Strings 3.syx"], Directory.GetFiles(run).Select(Path.GetFileName).Order());
         Assert.Equal([0x55, 0x00, 0], Ui.Module.Read([0x01, 0x00, 0x00, 0x04], 3));
 
         // Listed and previewed; restoring sends the blocks back into the current set.
