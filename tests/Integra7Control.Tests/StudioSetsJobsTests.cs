@@ -15,7 +15,6 @@ public class StudioSetsJobsTests
     {
         var w = await Ui.StartAsync();
         Ui.FrontPanelName(21, "Live Set");
-        Ui.FrontPanelName(22, "INIT STUDIO");
         Ui.FrontPanelName(23, "User 4");
         var u = await OpenUserSets(w);
 
