@@ -248,9 +248,9 @@ public sealed class PartControlsPanel : Grid
                 value = value >= 64 ? 127 : 0;
             if (value == sent[target.Control])
                 continue;
-            if (midi.SendControlChange(Channel, pc.Cc, value) is null)
-                ControlSent?.Invoke(Channel, pc.Cc, value);
-            sent[target.Control] = value;
+            var error = SendControl(target.Control, value);
+            if (error is not null)
+                status(error);
         }
     }
 
@@ -261,6 +261,7 @@ public sealed class PartControlsPanel : Grid
             status("No MIDI Out is open - choose the INTEGRA-7 in the Sound Module panel.");
             return;
         }
+        string? error = null;
         for (var i = 0; i < count; i++)
         {
             var pc = PartControls.All[i];
@@ -268,12 +269,12 @@ public sealed class PartControlsPanel : Grid
             touched[i] = false;
             if (knobs[i] is not null) knobs[i]!.Value = pc.Default;
             if (valueTexts[i] is not null) valueTexts[i]!.Text = pc.ValueText(pc.Default);
-            SendControl(i, pc.Default);
+            error ??= SendControl(i, pc.Default);
         }
         // Unchecking the switch goes through OnKnob, which marks it touched; clear that flag again.
         portamento.IsChecked = false;
         touched[Enumerable.Range(0, count).First(i => PartControls.All[i].IsSwitch)] = false;
-        status($"Part controls reset to their defaults on channel {Channel}.");
+        status(error ?? $"Part controls reset to their defaults on channel {Channel}.");
     }
 
     void Resend()
@@ -285,11 +286,12 @@ public sealed class PartControlsPanel : Grid
         }
         var toneResent = resendTone();
         var resent = 0;
+        string? error = null;
         for (var i = 0; i < count; i++)
         {
             if (!touched[i])
                 continue;
-            SendControl(i, values[i]);
+            error ??= SendControl(i, values[i]);
             resent++;
         }
         // Macros: re-send their current position too.
@@ -300,7 +302,7 @@ public sealed class PartControlsPanel : Grid
         for (var m = 0; m < 4; m++)
             if (macroPercent[m] > 0)
                 OnMacro(m, macroPercent[m]);
-        status($"Resent {(toneResent ? "the tone and " : "")}{resent} part control{(resent == 1 ? "" : "s")} on channel {Channel}.");
+        status(error ?? $"Resent {(toneResent ? "the tone and " : "")}{resent} part control{(resent == 1 ? "" : "s")} on channel {Channel}.");
     }
 
     /// <summary>Refreshes the knob tooltips/names from the macro settings (after Edit Macros).</summary>

@@ -99,7 +99,7 @@ public partial class MainWindow : Window, IStudioSetHost
 
         var toggle = new Button
         {
-            Content = row.Part,
+            Content = (part + 1).ToString(),
             Classes = { "send" },
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(2, 0, 6, 0),

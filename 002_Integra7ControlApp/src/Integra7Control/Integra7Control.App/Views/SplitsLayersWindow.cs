@@ -16,6 +16,7 @@ public sealed class SplitsLayersWindow : Window
 {
     private readonly Integra7Link link;
     private bool loading = true;
+    private int reads;
     private int lastPart;
     private readonly KeyRangeBar[] bars = new KeyRangeBar[16];
     private readonly TextBlock[] toneLabels = new TextBlock[16];
@@ -203,13 +204,14 @@ public sealed class SplitsLayersWindow : Window
         status.Text = error is null ? $"Part {part + 1} updated. (WRITE the Studio Set on the Integra-7 to keep it.)" : "Could not send: " + error;
     }
 
-    private void SendRange(int part)
+    private string? SendRange(int part)
     {
         var bar = bars[part];
         string? error = link.Write(Integra7Addresses.StudioSetPart(part), 29, new byte[] { (byte)bar.Lower, (byte)bar.Upper });
         status.Text = error is null
             ? $"Part {part + 1} key range {Integra7Addresses.NoteName(bar.Lower)} - {Integra7Addresses.NoteName(bar.Upper)}. (WRITE the Studio Set to keep it.)"
             : "Could not send: " + error;
+        return error;
     }
 
     private void ResetPart(int part)
@@ -217,19 +219,20 @@ public sealed class SplitsLayersWindow : Window
         bars[part].Lower = 0;
         bars[part].Upper = 127;
         bars[part].InvalidateVisual();
-        SendRange(part);
+        string? error = SendRange(part);
         loading = true;
         velLo[part].Value = 1;
         velHi[part].Value = 127;
-        loading = false;
-        link.Write(Integra7Addresses.StudioSetPart(part), 33, new byte[] { 1, 127 });
-        status.Text = $"Part {part + 1} set to the full keyboard and all velocities.";
+        loading = reads > 0;
+        error ??= link.Write(Integra7Addresses.StudioSetPart(part), 33, new byte[] { 1, 127 });
+        status.Text = error is null ? $"Part {part + 1} set to the full keyboard and all velocities." : "Could not send: " + error;
     }
 
     private async Task ReadAsync()
     {
         status.Text = "Reading the 16 parts...";
         loading = true;
+        reads++;
         int read = 0;
         try
         {
@@ -261,7 +264,7 @@ public sealed class SplitsLayersWindow : Window
         }
         finally
         {
-            loading = false;
+            loading = --reads > 0;
         }
 
         status.Text = read == 0 ? "Could not read the parts (check the MIDI In port)." : $"Read {read} parts from the Integra-7.";
