@@ -269,7 +269,7 @@ public sealed class PartControlsPanel : Grid
             touched[i] = false;
             if (knobs[i] is not null) knobs[i]!.Value = pc.Default;
             if (valueTexts[i] is not null) valueTexts[i]!.Text = pc.ValueText(pc.Default);
-            error ??= SendControl(i, pc.Default);
+            error = SendControl(i, pc.Default) ?? error;
         }
         // Unchecking the switch goes through OnKnob, which marks it touched; clear that flag again.
         portamento.IsChecked = false;
@@ -291,7 +291,7 @@ public sealed class PartControlsPanel : Grid
         {
             if (!touched[i])
                 continue;
-            error ??= SendControl(i, values[i]);
+            error = SendControl(i, values[i]) ?? error;
             resent++;
         }
         // Macros: re-send their current position too.

@@ -224,7 +224,7 @@ public sealed class SplitsLayersWindow : Window
         velLo[part].Value = 1;
         velHi[part].Value = 127;
         loading = reads > 0;
-        error ??= link.Write(Integra7Addresses.StudioSetPart(part), 33, new byte[] { 1, 127 });
+        error = link.Write(Integra7Addresses.StudioSetPart(part), 33, new byte[] { 1, 127 }) ?? error;
         status.Text = error is null ? $"Part {part + 1} set to the full keyboard and all velocities." : "Could not send: " + error;
     }
 
