@@ -327,6 +327,7 @@ public class MainWindowJobsTests
             var about = Assert.Single(Ui.Open<AboutWindow>(w));
             Assert.Contains(Ui.All<TextBlock>(about), t => t.Text?.Contains("Version 2.0.0") == true);
             Ui.Click(about, "www.harborsound.example");
+            await Ui.UntilAsync(() => File.Exists(log) && File.ReadAllLines(log).Length == 1); // each link is its own opener process: wait so the order is fixed
             Ui.Click(w, "Website");
             await Ui.UntilAsync(() => File.Exists(log) && File.ReadAllLines(log).Length == 2);
             Assert.Equal(["https://www.harborsound.example", "https://syvevo.com"], File.ReadAllLines(log));
