@@ -51,7 +51,7 @@ public sealed class WorkbenchSettings
 {
     public const int SavedPatchesMax = 256;
 
-    /// <summary>v1.5's four Expansion Slots (§18.2).</summary>
+    /// <summary>v1.5's four Expansion Slots.</summary>
     public const int NumSlots = 4;
 
     /// <summary>
@@ -79,10 +79,10 @@ public sealed class WorkbenchSettings
     public string MidiOut { get; set; } = "";
     public string MidiIn { get; set; } = "";
 
-    /// <summary>The Integra-7's own Device ID (§17.3): 17–32.</summary>
+    /// <summary>The Integra-7's own Device ID: 17–32.</summary>
     public int DeviceId { get; set; } = 17;
 
-    /// <summary>The channel the Parts are on (§17.3).</summary>
+    /// <summary>The channel the Parts are on.</summary>
     public int PartChannel { get; set; } = 1;
 
     /// <summary>The Studio Set's channel, 1–16.</summary>
@@ -150,7 +150,7 @@ public sealed class WorkbenchSettings
 
     /// <summary>
     /// Whether the one-time copy from v1.5's config file has been done
-    /// (§11.6) — once, so a musician's later deletions from his
+    /// — once, so a musician's later deletions from his
     /// catalogue are not put back at the next launch.
     /// </summary>
     public bool V15ImportDone { get; set; }

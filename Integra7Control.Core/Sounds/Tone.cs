@@ -5,7 +5,7 @@ namespace Integra7Control.Core.Sounds;
 /// name (the name the INTEGRA itself shows), full name and category — USERSMANUAL.pdf p.70/71
 /// format. For the 64 Studio Sets <see cref="ShortName"/>/<see cref="Name"/> are the set number and
 /// the set name. The <see cref="Expansion"/> and <see cref="Group"/> assignment is computed by this
-/// app (usecases.md §9.3) — never transmitted to the device.
+/// app — never transmitted to the device.
 /// </summary>
 public sealed class Tone
 {
