@@ -6,12 +6,12 @@ using System.Threading.Tasks;
 namespace Integra7Control.Core.Midi;
 
 /// <summary>
-/// The Integra-7's System Exclusive layout, from its Data List (§17.3):
+/// The Integra-7's System Exclusive layout, from its Data List:
 /// block addresses, sizes and Part offsets. Addresses are byte arrays.
 /// </summary>
 public static class Integra7Addresses
 {
-    /// <summary>The Setup block and its StudioSet region, 4+ (§12.2).</summary>
+    /// <summary>The Setup block and its StudioSet region, 4+.</summary>
     public static readonly byte[] SetupStudioSet = { 0x01, 0x00, 0x00, 0x04 };
 
     /// <summary>System Common, the size System Settings reads.</summary>
@@ -100,21 +100,21 @@ public static class Integra7Addresses
     {
         var result = new List<(string, byte[], int)>
         {
-            ("Common", StudioSetCommon, 0x54),
-            ("Chorus", StudioSetChorus, 0x54),
-            ("Reverb", StudioSetReverb, 0x63),
-            ("Motional Surround", StudioSetSurround, 0x10),
-            ("Master EQ", StudioSetMasterEq, 0x07),
+            ("Common", StudioSetCommon, StudioSetCommonSize),
+            ("Chorus", StudioSetChorus, StudioSetChorusSize),
+            ("Reverb", StudioSetReverb, StudioSetReverbSize),
+            ("Motional Surround", StudioSetSurround, StudioSetSurroundSize),
+            ("Master EQ", StudioSetMasterEq, StudioSetMasterEqSize),
         };
-        for (int i = 0; i < 16; i++) result.Add(($"MIDI {i + 1}", StudioSetMidi(i), 1));
+        for (int i = 0; i < 16; i++) result.Add(($"MIDI {i + 1}", StudioSetMidi(i), StudioSetMidiSize));
         for (int i = 0; i < 16; i++) result.Add(($"Part {i + 1}", StudioSetPart(i), StudioSetPartSize));
-        for (int i = 0; i < 16; i++) result.Add(($"Part EQ {i + 1}", StudioSetPartEq(i), 0x08));
+        for (int i = 0; i < 16; i++) result.Add(($"Part EQ {i + 1}", StudioSetPartEq(i), StudioSetPartEqSize));
         return result;
     }
 
     /// <summary>
     /// The address of a Part's Temporary Tone, where its name sits, by
-    /// the Part's Bank MSB (§12.2).
+    /// the Part's Bank MSB.
     /// </summary>
     /// <returns>The block and name length, or <c>null</c> (not readable).</returns>
     public static byte[]? TemporaryToneNameAddress(int part, int bankMsb, out int nameLength)
@@ -160,7 +160,7 @@ public static class Integra7Addresses
     /// <summary>The Part output names.</summary>
     public static readonly string[] OutputNames = { "A", "B", "C", "D", "1", "2", "3", "4", "5", "6", "7", "8" };
 
-    /// <summary>The Expansion load address (§18.2).</summary>
+    /// <summary>The Expansion load address.</summary>
     public static readonly byte[] LoadExpansions = { 0x0F, 0x00, 0x30, 0x00 };
 }
 

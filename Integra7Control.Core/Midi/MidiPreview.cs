@@ -120,19 +120,19 @@ public static class MidiPreview
         int octave, IProgress<Progress>? progress, CancellationToken cancel)
     {
         if (midi.Output is not { } output) return "MIDI Out is not open.";
-        var preset = file.Clone();
-        foreach (var track in preset.GetTrackChunks())
+        var copy = file.Clone();
+        foreach (var track in copy.GetTrackChunks())
             track.Events.RemoveAll(e => e is ProgramChangeEvent);
         var ch = (FourBitNumber)(byte)(channel - 1);
         var adjust = octave * 12;
-        var total = (TimeSpan)preset.GetDuration<MetricTimeSpan>();
+        var total = (TimeSpan)copy.GetDuration<MetricTimeSpan>();
         Playback? playback = null;
         try
         {
-            playback = preset.GetPlayback(output);
+            playback = copy.GetPlayback(output);
             playback.EventCallback = (midiEvent, _, _) =>
             {
-                if (midiEvent is ChannelEvent ch1) ch1.Channel = ch;   // re-address it off the file's own channels
+                if (midiEvent is ChannelEvent channelEvent) channelEvent.Channel = ch;   // re-address it off the file's own channels
                 return midiEvent;
             };
             playback.NoteCallback = (d, _, _, _) => new NotePlaybackData(

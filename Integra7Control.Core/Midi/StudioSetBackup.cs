@@ -30,7 +30,7 @@ public static class StudioSetBackup
     /// <summary>One DT1 SysEx message carrying a full set block.</summary>
     public static byte[] BuildDT1(byte deviceId, byte[] address, byte[] data)
     {
-        var message = new List<byte> { 0xF0, 0x41, deviceId, 0x00, 0x00, 0x64, 0x12 };
+        var message = new List<byte> { 0xF0, Integra7Midi.RolandId, deviceId, 0x00, 0x00, 0x64, Integra7Midi.CmdDT1 };
         message.AddRange(address);
         message.AddRange(data);
         var sum = address.Sum(b => b) + data.Sum(b => b);
@@ -62,8 +62,8 @@ public static class StudioSetBackup
             var end = Array.IndexOf(bytes, (byte)0xF7, i + 1);
             if (end < 0) break;
             // F0 41 dev 00 00 64 12 <addr...> <data...> <sum> F7  (address + data + checksum)
-            if (end - i + 1 >= 14 && bytes[i + 1] == 0x41 && bytes[i + 3] == 0 && bytes[i + 4] == 0
-                && bytes[i + 5] == 0x64 && bytes[i + 6] == 0x12 && bytes[i + 7] == 0x18)
+            if (end - i + 1 >= 14 && bytes[i + 1] == Integra7Midi.RolandId && bytes[i + 3] == 0 && bytes[i + 4] == 0
+                && bytes[i + 5] == 0x64 && bytes[i + 6] == Integra7Midi.CmdDT1 && bytes[i + 7] == 0x18)
             {
                 blocks.Add(new Block(bytes[(i + 7)..(i + 11)], bytes[(i + 11)..(end - 1)]));
             }

@@ -3,8 +3,8 @@ using System.Xml.Linq;
 namespace Integra7Control.Core.Settings;
 
 /// <summary>
-/// Writes the config MidiControl consumes for its Favourites-menu Saved Patches
-/// (usecases.md §S.9). Windows-only by nature: reaching MidiControl's patches is inherently a
+/// Writes the config MidiControl consumes for its Favourites-menu Saved Patches.
+/// Windows-only by nature: reaching MidiControl's patches is inherently a
 /// Windows operation. Non-Windows and every failure return null/skip: never breaks the save.
 /// </summary>
 public static class V15Bridge
@@ -21,7 +21,7 @@ public static class V15Bridge
         string me = AppContext.BaseDirectory;
         string pf = Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
         if (pf.Length > 0 && me.StartsWith(Path.Combine(pf, "Integra7Control"), StringComparison.OrdinalIgnoreCase))
-            return Path.Combine(me, "Integra7ControlSettings.config");
+            return Path.Combine(me, V15Import.ConfigFileName);
         return null;
     }
 

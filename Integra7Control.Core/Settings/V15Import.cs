@@ -160,7 +160,7 @@ public static class V15Import
         var values = path == null ? null : ReadValues(path);
         if (values == null) return 0;
         if (values.TryGetValue("userStudioSetFirst", out var s)
-            && int.TryParse(s, out var first) && first is >= 17 and <= 57)
+            && int.TryParse(s, out var first) && first is >= WorkbenchSettings.FirstAllowedStudioSet and <= 57)
             settings.UserStudioSetFirst = first;
         int defined = 0;
         for (int i = 0; i < 8; i++)

@@ -5,7 +5,7 @@ namespace Integra7Control.Core.Sounds;
 /// <summary>
 /// The current device's sound inventory, parsed from the merged SoundList text sheet
 /// (USERSMANUAL.pdf p.71). Expansion and Group assignment is computed by this app — never
-/// transmitted to the device (usecases.md §9.3). Mirrors MidiControl/SoundList.cs.
+/// transmitted to the device. Mirrors MidiControl/SoundList.cs.
 /// </summary>
 public sealed class SoundList
 {
@@ -51,7 +51,7 @@ public sealed class SoundList
         new("FX & Hits",             new[]{ "FX", "Sound FX", "Hit" })
     ];
 
-    // Expansion boards: bank → expansion code (usecases.md §9.3).
+    // Expansion boards: bank → expansion code.
     public static readonly IReadOnlyList<Expansion> Expansions =
     [
         new(1,  "SRX-01", "Dynamic Drum Kits",    new Expansion.Bank(93, 0, 0),   new Expansion.Bank(92, 0, 0)),
@@ -195,10 +195,10 @@ public sealed class SoundList
             name = shortName;
             string category = "";
             string fullKey = " " + msb + " " + lsb + " " + pc;
-            int aii = tail.LastIndexOf(fullKey, StringComparison.Ordinal);
-            if (aii >= 0)
+            int keyAt = tail.LastIndexOf(fullKey, StringComparison.Ordinal);
+            if (keyAt >= 0)
             {
-                var n = tail[..aii].Trim();
+                var n = tail[..keyAt].Trim();
                 // Strip a leading "[ListNo] " (some files repeat it).
                 if (n.Length > 0 && char.IsDigit(n[0]))
                 {
@@ -206,7 +206,7 @@ public sealed class SoundList
                     n = sp >= 0 ? n[(sp + 1)..].Trim() : "";
                 }
                 name = n;
-                category = tail[(aii + fullKey.Length)..].Trim();
+                category = tail[(keyAt + fullKey.Length)..].Trim();
             }
             if (name.Length == 0) name = shortName;
             if (category == "Drums") category = "Drum";
@@ -256,7 +256,7 @@ public sealed class SoundList
     {
         if (IsUserToneBank(msb, lsb))
         {
-            string type = msb switch
+            return msb switch
             {
                 89 => "User SuperNATURAL Acoustic Tones",
                 95 => "User SuperNATURAL Synth Tones",
@@ -264,7 +264,6 @@ public sealed class SoundList
                 87 => "User PCM Synth Tones",
                 _  => "User PCM Drum Kits"
             };
-            return type;
         }
         int group = GroupForBank(msb, lsb, ExpansionForBank(msb, lsb));
         if (group == GroupOther && !tones.Any(t => t.Msb == msb && t.Lsb == lsb))
