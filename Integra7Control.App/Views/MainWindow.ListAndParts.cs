@@ -16,6 +16,7 @@ using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using static Integra7Control.App.Controls.CategoryGrid;
 using Integra7Control.App.Theme;
 using Integra7Control.App.Views;
 using Integra7Control.Core.Midi;
@@ -33,7 +34,7 @@ namespace Integra7Control.App.Views
             EmptyListPanel.IsVisible = show;
             if (!show) return;
             string what = (SearchBox.Text ?? "").Trim();
-            string where = isFamily ? SoundList.Families[openTile].Name + (category.Length > 0 ? " (" + category + ")" : "") : openTile == 1000 ? "your Favourites" : openTile == 1001 ? "Recent" : "";
+            string where = isFamily ? SoundList.Families[openTile].Name + (category.Length > 0 ? " (" + category + ")" : "") : openTile == TileFavourites ? "your Favourites" : openTile == TileRecent ? "Recent" : "";
             string bankNote = bankGroup >= 0 && !oneBank ? " Only the " + soundList.GroupNames[bankGroup] + " sound bank is searched; choose All sound banks in Search Options to search every bank." : "";
             if (where.Length > 0)
             {
@@ -176,8 +177,8 @@ namespace Integra7Control.App.Views
         private void OnCoffee(object? sender, RoutedEventArgs e)
             => OpenUrl(CoffeeUrl);
 
-        private void OnSdaWebsite(object? sender, RoutedEventArgs e)
-            => OpenUrl(MelvolinUrl);
+        private void OnWebsite(object? sender, RoutedEventArgs e)
+            => OpenUrl(WebsiteUrl);
 
         private async void OnVersionHistory(object? sender, RoutedEventArgs e)
             => await ShowVersionHistory();
@@ -212,9 +213,9 @@ namespace Integra7Control.App.Views
             }
         }
 
-        // ----- Phase 4: MIDI talking + parts + mixer -------------------------
+        // ----- MIDI talking + parts + mixer -------------------------
 
-        private void BuildPhase4()
+        private void BuildPartControls()
         {
             link = new Integra7Link(midi) { RefreshParts = () => ScheduleReadParts(200) };
 
@@ -632,7 +633,7 @@ namespace Integra7Control.App.Views
                 settings.StudioSetNames[number - 1] = name;
                 ApplyStudioSetNames();
                 SaveSettings();
-                if (openTile == 1002) ApplyFilter();   // redraw so the new name shows in the list
+                if (openTile == TileStudioSets) ApplyFilter();   // redraw so the new name shows in the list
             }
 
             StudioSetTitle.Text = "Studio Set " + (number > 0 ? number + " - " : "")

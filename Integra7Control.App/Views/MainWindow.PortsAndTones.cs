@@ -301,10 +301,10 @@ public partial class MainWindow : Window, IStudioSetHost
 
     async Task SavePatch(Tone t)
     {
-        if (settings.SavedPatches.Count >= 256)
+        if (settings.SavedPatches.Count >= WorkbenchSettings.SavedPatchesMax)
         {
             await Dialogs.ShowMessage(this, "Saved Patches Full",
-                "You've reached the " + 256 + "-patch limit for Saved Patches.\n\n"
+                "You've reached the " + WorkbenchSettings.SavedPatchesMax + "-patch limit for Saved Patches.\n\n"
                 + "Delete one or more in the Saved Patches window before saving another.");
             return;
         }
@@ -317,7 +317,7 @@ public partial class MainWindow : Window, IStudioSetHost
         SavedBox.SelectedIndex = settings.SavedPatches.Count - 1;
         savedPatchesWindow?.Refresh();
         SetStatus(name + " added to Saved Patches (" + settings.SavedPatches.Count + "/"
-                  + 256 + ").", false);
+                  + WorkbenchSettings.SavedPatchesMax + ").", false);
     }
 
     void OnSendSaved(object sender, RoutedEventArgs e)
@@ -330,8 +330,7 @@ public partial class MainWindow : Window, IStudioSetHost
 
     async void OnDeleteSaved(object sender, RoutedEventArgs e)
     {
-        var keepSaved = SavedBox.SelectedItem;
-        if (keepSaved is not SavedPatch sp) return;
+        if (SavedBox.SelectedItem is not SavedPatch sp) return;
         if (!await Dialogs.Confirm(this, "Confirm Delete",
                 "Delete \"" + sp.Name + "\" from Saved Patches?", "Yes", "No")) return;
         settings.SavedPatches.Remove(sp);
@@ -355,7 +354,7 @@ public partial class MainWindow : Window, IStudioSetHost
     {
         var boxes = new[] { SlotA, SlotB, SlotC, SlotD };
         var letters = new[] { "A", "B", "C", "D" };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < WorkbenchSettings.NumSlots; i++)
         {
             var e = SoundList.FindExpansion(settings.Slots[i]);
             boxes[i].Text = "Slot " + letters[i] + ":  " + (e?.DisplayName ?? "(empty / not identified)");

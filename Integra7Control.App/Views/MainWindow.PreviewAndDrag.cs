@@ -9,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Platform;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
+using static Integra7Control.App.Controls.CategoryGrid;
 using Integra7Control.Core.Midi;
 using Integra7Control.Core.Settings;
 using Integra7Control.Core.Sounds;
@@ -240,7 +241,7 @@ public partial class MainWindow : Window, IStudioSetHost
     /// <summary>Puts the stored Studio Set names on the Studio Set tones and the drop-down.</summary>
     private void ApplyStudioSetNames()
     {
-        for (int n = 1; n <= MaxRecent; n++)
+        for (int n = 1; n <= StudioSetCount; n++)
         {
             int i = soundList.FindTone(85, 0, n);
             if (i >= 0)
@@ -260,7 +261,7 @@ public partial class MainWindow : Window, IStudioSetHost
     private void RebuildStudioSetBox()
     {
         var names = new List<string>();
-        for (int n = 1; n <= MaxRecent; n++)
+        for (int n = 1; n <= StudioSetCount; n++)
         {
             int i = soundList.FindTone(85, 0, n);
             names.Add($"{n,2}   {(i >= 0 ? soundList.Tones[i].Name : $"Studio Set {n}")}");
@@ -528,7 +529,7 @@ public partial class MainWindow : Window, IStudioSetHost
         lastSearch = "";
         BankBox.SelectedIndex = 0;
         initialising = false;
-        openTile = 1004;
+        openTile = OneBankHere;
         RebuildCategoryBox();
         ApplyFilter();
         Activate();
@@ -588,7 +589,7 @@ public partial class MainWindow : Window, IStudioSetHost
         for (int i = 0; i < 16; i++)
         {
             char c = i < name.Length ? name[i] : ' ';
-            data[i] = (byte)(c is < ' ' or > '~' ? (byte)' ' : (byte)c);
+            data[i] = c is < ' ' or > '~' ? (byte)' ' : (byte)c;
         }
         return link.Write(Integra7Addresses.StudioSetCommon, 0, data);
     }
@@ -607,19 +608,19 @@ public partial class MainWindow : Window, IStudioSetHost
 
     string? IStudioSetHost.GetKnownStudioSetName(int number)
     {
-        if (number is < 1 or > MaxRecent || string.IsNullOrEmpty(settings.StudioSetNames[number - 1]))
+        if (number is < 1 or > StudioSetCount || string.IsNullOrEmpty(settings.StudioSetNames[number - 1]))
             return null;
         return settings.StudioSetNames[number - 1];
     }
 
     void IStudioSetHost.UpdateStudioSetName(int number, string name)
     {
-        if (number is < 1 or > 64)
+        if (number is < 1 or > StudioSetCount)
             return;
         settings.StudioSetNames[number - 1] = name;
         ApplyStudioSetNames(); // the tone, the drop-down - and re-applies every slot (incl. untouched ones with a saved name)
         SaveSettings();
-        if (openTile == 1002)
+        if (openTile == TileStudioSets)
             ApplyFilter();
     }
 
@@ -630,7 +631,7 @@ public partial class MainWindow : Window, IStudioSetHost
         var setup = await midi.RequestAsync(Integra7Addresses.SetupStudioSet, 3, 800);
         int returnTo = setup.Data is { Length: >= 3 } && setup.Data[0] == 85 && setup.Data[1] == 0 ? setup.Data[2] + 1 : -1;
         int read = 0;
-        for (int n = first; n < first + count && n <= MaxRecent; n++)
+        for (int n = first; n < first + count && n <= StudioSetCount; n++)
         {
             midi.SendBankAndProgram(settings.StudioSetChannel, 85, 0, n);
             await Task.Delay(700); // let the synth finish loading the set

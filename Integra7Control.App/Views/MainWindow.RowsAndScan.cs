@@ -110,7 +110,7 @@ public partial class MainWindow : Window, IStudioSetHost
             SendPart(part);
         };
 
-        // Click anywhere else on a row to target that part for the on-screen keyboard and the Feed.
+        // Click anywhere else on a row to target that part for sending tones and the Part Controls.
         var border = new Border
         {
             Width = PartCellWidth,
@@ -155,12 +155,12 @@ public partial class MainWindow : Window, IStudioSetHost
             return;
         }
 
-        var names = new string?[MaxRecent];
+        var names = new string?[StudioSetCount];
         bool cancelled = false;
         string result = "";
         var label = new TextBlock { Text = "Reading the current Studio Set...",
             Margin = new Thickness(0, 0, 0, 8) };
-        var bar = new ProgressBar { Minimum = 0, Maximum = 64, Value = 0, Height = 18 };
+        var bar = new ProgressBar { Minimum = 0, Maximum = StudioSetCount, Value = 0, Height = 18 };
         var cancel = new Button { Content = "Cancel", MinWidth = 90, HorizontalAlignment = HorizontalAlignment.Right,
             HorizontalContentAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 12, 0, 0) };
         var w = new Window { Title = "Scan Studio Set Names", Width = 440, SizeToContent = SizeToContent.Height,
@@ -197,7 +197,7 @@ public partial class MainWindow : Window, IStudioSetHost
                 // wait and re-read once.
                 string? previous = null;
                 int read = 0;
-                for (int i = 0; i < MaxRecent && !cancelled; i++)
+                for (int i = 0; i < StudioSetCount && !cancelled; i++)
                 {
                     midi.SendBankAndProgram(ch, 85, 0, i + 1);
                     await Task.Delay(600);
@@ -234,7 +234,7 @@ public partial class MainWindow : Window, IStudioSetHost
                 {
                     returnTo = Array.IndexOf(names, startName);
                 }
-                if (returnTo >= 0 && returnTo < MaxRecent)
+                if (returnTo >= 0 && returnTo < StudioSetCount)
                 {
                     midi.SendBankAndProgram(ch, 85, 0, returnTo + 1);
                 }
@@ -254,7 +254,7 @@ public partial class MainWindow : Window, IStudioSetHost
         await w.ShowDialog(this);
 
         int found = 0;
-        for (int i = 0; i < MaxRecent; i++)
+        for (int i = 0; i < StudioSetCount; i++)
         {
             if (!string.IsNullOrEmpty(names[i]))
             {

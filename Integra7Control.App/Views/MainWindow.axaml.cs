@@ -19,8 +19,9 @@ public partial class MainWindow : Window, IStudioSetHost
 {
     public const string VersionLabel = "Version 2.0.0";
     private const string CoffeeUrl = "https://buymeacoffee.com/syvevo";
-    private const string MelvolinUrl = "https://syvevo.com";
+    private const string WebsiteUrl = "https://syvevo.com";
     private const int MaxRecent = 64;
+    private const int StudioSetCount = 64;
 
     private readonly SoundList soundList = SoundList.LoadBuiltIn();
     private readonly Integra7Midi midi = new();
@@ -213,7 +214,7 @@ public partial class MainWindow : Window, IStudioSetHost
         RecentBox.ItemsSource = new List<RecentItem>();
 
         BuildPartsPanel();
-        BuildPhase4();
+        BuildPartControls();
         RebuildStudioSetBox();
         StudioSetBox.SelectionChanged += (_, _) => OnStudioSetBoxChanged();
         RebuildBankBox();
