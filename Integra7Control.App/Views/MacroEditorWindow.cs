@@ -13,10 +13,10 @@ public sealed class MacroEditorWindow : Window
 {
     private readonly WorkbenchSettings settings;
     private readonly Action onChanged;
-    private readonly TextBox[] names = new TextBox[4];
-    private readonly ComboBox[,] boxes = new ComboBox[4, 4];
-    private readonly NumericUpDown[,] froms = new NumericUpDown[4, 4];
-    private readonly NumericUpDown[,] tos = new NumericUpDown[4, 4];
+    private readonly TextBox[] names = new TextBox[PartControls.NumMacros];
+    private readonly ComboBox[,] boxes = new ComboBox[PartControls.NumMacros, PartControls.NumMacroTargets];
+    private readonly NumericUpDown[,] froms = new NumericUpDown[PartControls.NumMacros, PartControls.NumMacroTargets];
+    private readonly NumericUpDown[,] tos = new NumericUpDown[PartControls.NumMacros, PartControls.NumMacroTargets];
     private bool loading = true;
 
     public MacroEditorWindow(WorkbenchSettings settings, Action onChanged)
@@ -49,7 +49,7 @@ public sealed class MacroEditorWindow : Window
         AddCell(grid, new TextBlock { Text = "To", FontWeight = FontWeight.Bold, HorizontalAlignment = HorizontalAlignment.Center }, 0, 3);
 
         var row = 1;
-        for (var macroIndex = 0; macroIndex < 4; macroIndex++)
+        for (var macroIndex = 0; macroIndex < PartControls.NumMacros; macroIndex++)
         {
             var macro = macroIndex;
             var definition = settings.Macros[macro];
@@ -67,7 +67,7 @@ public sealed class MacroEditorWindow : Window
             };
             names[macro] = name;
 
-            for (var targetIndex = 0; targetIndex < 4; targetIndex++)
+            for (var targetIndex = 0; targetIndex < PartControls.NumMacroTargets; targetIndex++)
             {
                 var target = targetIndex;
                 grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
@@ -170,8 +170,8 @@ public sealed class MacroEditorWindow : Window
         // Cutoff 64 -> 110 and Resonance 64 -> 90.
         var mapping = new (int control, int from, int to)[]
         {
-            (5, 64, 110),
-            (6, 64, 90),
+            (PartControls.Cutoff, 64, 110),
+            (PartControls.Resonance, 64, 90),
             (-1, 0, 127),
             (-1, 0, 127),
         };
@@ -179,7 +179,7 @@ public sealed class MacroEditorWindow : Window
         loading = true;
         settings.Macros[0].Name = "Brighten";
         names[0].Text = "Brighten";
-        for (var target = 0; target < 4; target++)
+        for (var target = 0; target < PartControls.NumMacroTargets; target++)
         {
             var state = settings.Macros[0].Targets[target];
             (state.Control, state.From, state.To) = mapping[target];

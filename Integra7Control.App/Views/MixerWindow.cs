@@ -177,7 +177,6 @@ public sealed class MixerWindow : Window
         int part = p;   // captured by the handlers below
         var number = numberLabels[p] = Text((p + 1).ToString(), 16, true);
         stripChannel[p] = p + 1;
-        var number0 = number;
         channelLabels[p] = Text("Ch " + (p + 1)).WithClass("sub");
         var channel = channelLabels[p];
         // Channel number inside a band that takes the synth-channel-open colour
@@ -187,7 +186,7 @@ public sealed class MixerWindow : Window
             CornerRadius = new CornerRadius(4),
             Margin = new Thickness(6, 0),
             Padding = new Thickness(0, 0, 0, 1),
-            Child = new StackPanel().With(number0, channel),
+            Child = new StackPanel().With(number, channel),
         };
         toneLabels[p] = new TextBlock { FontSize = 11, TextWrapping = Avalonia.Media.TextWrapping.Wrap, TextAlignment = Avalonia.Media.TextAlignment.Center, Height = 30, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Margin = new Thickness(2, 0) };
 
@@ -223,7 +222,7 @@ public sealed class MixerWindow : Window
         levelLabels[p] = Text("100", 12, true);
         // M / S on one row (Mute left, Solo right).
         muteButtons[p] = Toggle("M", "mute", $"Mute part {p + 1}.");
-        muteButtons[p].IsCheckedChanged += (_, _) => { if (!updating) Write(Integra7Addresses.StudioSetPart(part), 37, muteButtons[part].IsChecked == true ? 1 : 0); };
+        muteButtons[p].IsCheckedChanged += (_, _) => { if (!updating) Write(Integra7Addresses.StudioSetPart(part), Integra7Addresses.PartMute, muteButtons[part].IsChecked == true ? 1 : 0); };
         soloButtons[p] = Toggle("S", "solo", $"Solo part {p + 1} (only one part can be soloed).");
         soloButtons[p].IsCheckedChanged += (_, _) =>
         {
@@ -242,7 +241,7 @@ public sealed class MixerWindow : Window
         outputBoxes[p].SelectionChanged += (_, _) =>
         {
             if (!updating && outputBoxes[part].SelectedIndex >= 0)
-                Write(Integra7Addresses.StudioSetPart(part), 41, outputBoxes[part].SelectedIndex);
+                Write(Integra7Addresses.StudioSetPart(part), Integra7Addresses.PartOutputAssign, outputBoxes[part].SelectedIndex);
         };
         ToolTip.SetTip(outputBoxes[p], $"Part {p + 1} output: A-D (stereo outputs) or 1-8 (individual outputs).");
         // EQ / Part on one row - the two overlays this window itself opens.
@@ -517,7 +516,7 @@ public sealed class MixerWindow : Window
         updating = true;
         for (int p = 0; p < 16; p++) soloButtons[p].IsChecked = part == p + 1;
         updating = false;
-        Write(Integra7Addresses.StudioSetCommon, 63, soloPart);
+        Write(Integra7Addresses.StudioSetCommon, Integra7Addresses.CommonSoloPart, soloPart);
         status.Text = soloPart == 0 ? "Solo off." : "Part " + soloPart + " soloed.";
     }
 
@@ -527,13 +526,13 @@ public sealed class MixerWindow : Window
     {
         for (int p = 0; p < 16; p++)
         {
-            FlushOne(pendingLevel, p, 9);
-            FlushOne(pendingPan, p, 10);
-            FlushOne(pendingRev, p, 40);
-            FlushOne(pendingCho, p, 39);
+            FlushOne(pendingLevel, p, Integra7Addresses.PartLevel);
+            FlushOne(pendingPan, p, Integra7Addresses.PartPan);
+            FlushOne(pendingRev, p, Integra7Addresses.PartReverbSend);
+            FlushOne(pendingCho, p, Integra7Addresses.PartChorusSend);
         }
-        if (pendingMasterLevel >= 0) { int v = pendingMasterLevel; pendingMasterLevel = -1; Write(Integra7Addresses.SystemCommon, 5, v); }
-        if (pendingKeyShift >= 0) { int v = pendingKeyShift; pendingKeyShift = -1; Write(Integra7Addresses.SystemCommon, 4, v); }
+        if (pendingMasterLevel >= 0) { int v = pendingMasterLevel; pendingMasterLevel = -1; Write(Integra7Addresses.SystemCommon, Integra7Addresses.SystemMasterLevel, v); }
+        if (pendingKeyShift >= 0) { int v = pendingKeyShift; pendingKeyShift = -1; Write(Integra7Addresses.SystemCommon, Integra7Addresses.SystemMasterKeyShift, v); }
     }
 
     void FlushOne(int[] pending, int p, int offset)
@@ -587,38 +586,38 @@ public sealed class MixerWindow : Window
                     continue;
                 }
                 ok++;
-                bool receiveOn = data[1] != 0;
-                stripChannel[p] = (data[0] & 0x0F) + 1;
+                bool receiveOn = data[Integra7Addresses.PartReceiveSwitch] != 0;
+                stripChannel[p] = (data[Integra7Addresses.PartReceiveChannel] & 0x0F) + 1;
                 stripReceiveOn[p] = receiveOn;
-                channelLabels[p].Text = "Ch " + ((data[0] & 0x0F) + 1) + (receiveOn ? "" : " off");
+                channelLabels[p].Text = "Ch " + ((data[Integra7Addresses.PartReceiveChannel] & 0x0F) + 1) + (receiveOn ? "" : " off");
                 SetStripEnabled(p, true, !receiveOn);
                 if (pendingLevel[p] < 0)
                 {
-                    faders[p].Value = data[9];
-                    levelLabels[p].Text = data[9].ToString();
+                    faders[p].Value = data[Integra7Addresses.PartLevel];
+                    levelLabels[p].Text = data[Integra7Addresses.PartLevel].ToString();
                 }
                 if (pendingPan[p] < 0)
                 {
-                    panKnobs[p].Value = data[10];
-                    panLabels[p].Text = PanText(data[10]);
+                    panKnobs[p].Value = data[Integra7Addresses.PartPan];
+                    panLabels[p].Text = PanText(data[Integra7Addresses.PartPan]);
                 }
 
-                bool has73 = data.Length > 41;   // mute/outputs are beyond the basic fields
-                revKnobs[p].IsEnabled = choKnobs[p].IsEnabled = muteButtons[p].IsEnabled = soloButtons[p].IsEnabled = outputBoxes[p].IsEnabled = has73;
-                if (has73)
+                bool hasExtendedFields = data.Length > 41;   // mute/outputs are beyond the basic fields
+                revKnobs[p].IsEnabled = choKnobs[p].IsEnabled = muteButtons[p].IsEnabled = soloButtons[p].IsEnabled = outputBoxes[p].IsEnabled = hasExtendedFields;
+                if (hasExtendedFields)
                 {
-                    if (pendingRev[p] < 0) revKnobs[p].Value = data[40];
-                    if (pendingCho[p] < 0) choKnobs[p].Value = data[39];
+                    if (pendingRev[p] < 0) revKnobs[p].Value = data[Integra7Addresses.PartReverbSend];
+                    if (pendingCho[p] < 0) choKnobs[p].Value = data[Integra7Addresses.PartChorusSend];
                     UpdateSendLabel(p);
-                    muteButtons[p].IsChecked = data[37] != 0;
-                    int outIdx = data[41];
+                    muteButtons[p].IsChecked = data[Integra7Addresses.PartMute] != 0;
+                    int outIdx = data[Integra7Addresses.PartOutputAssign];
                     outputBoxes[p].SelectedIndex = outIdx >= 0 && outIdx < Integra7Addresses.OutputNames.Length ? outIdx : 0;
                 }
             }
 
             if (common != null && common.Length > 63)
             {
-                int solo = common[63];
+                int solo = common[Integra7Addresses.CommonSoloPart];
                 soloPart = solo is >= 0 and <= 16 ? solo : 0;
                 for (int p = 0; p < 16; p++) soloButtons[p].IsChecked = p + 1 == soloPart;
             }
@@ -626,12 +625,12 @@ public sealed class MixerWindow : Window
             {
                 if (pendingKeyShift < 0)
                 {
-                    keyShiftKnob.Value = system[4];
+                    keyShiftKnob.Value = system[Integra7Addresses.SystemMasterKeyShift];
                     keyShiftLabel.Text = KeyShiftText(keyShiftKnob.Value);
                 }
                 if (pendingMasterLevel < 0)
                 {
-                    masterFader.Value = system[5];
+                    masterFader.Value = system[Integra7Addresses.SystemMasterLevel];
                     masterLevelLabel.Text = masterFader.Value.ToString();
                 }
             }

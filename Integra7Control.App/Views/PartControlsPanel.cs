@@ -32,10 +32,10 @@ public sealed class PartControlsPanel : Grid
     readonly TextBlock[] valueTexts;
     readonly CheckBox portamento = new();
 
-    readonly Knob[] macroKnobs = new Knob[4];
-    readonly TextBlock[] macroNames = new TextBlock[4];
-    readonly TextBlock[] macroValues = new TextBlock[4];
-    readonly int[] macroPercent = new int[4];
+    readonly Knob[] macroKnobs = new Knob[PartControls.NumMacros];
+    readonly TextBlock[] macroNames = new TextBlock[PartControls.NumMacros];
+    readonly TextBlock[] macroValues = new TextBlock[PartControls.NumMacros];
+    readonly int[] macroPercent = new int[PartControls.NumMacros];
 
     /// <summary>The Part channel the knobs send to.</summary>
     int Channel => settings.PartChannel;
@@ -133,7 +133,7 @@ public sealed class PartControlsPanel : Grid
             ColumnDefinitions = new ColumnDefinitions("*,*,*,*"),
             RowDefinitions = new RowDefinitions("Auto")
         };
-        for (var m = 0; m < 4; m++)
+        for (var m = 0; m < PartControls.NumMacros; m++)
         {
             var macro = m;
             var cellPanel = MakeKnobCell("", out var knob, out var valueText);
@@ -295,11 +295,11 @@ public sealed class PartControlsPanel : Grid
             resent++;
         }
         // Macros: re-send their current position too.
-        for (var m = 0; m < 4; m++)
+        for (var m = 0; m < PartControls.NumMacros; m++)
             foreach (var t in settings.Macros[m].Targets)
                 if (t.Control >= 0 && t.Control < count)
                     sent[t.Control] = -1;                              // force re-send
-        for (var m = 0; m < 4; m++)
+        for (var m = 0; m < PartControls.NumMacros; m++)
             if (macroPercent[m] > 0)
                 OnMacro(m, macroPercent[m]);
         status(error ?? $"Resent {(toneResent ? "the tone and " : "")}{resent} part control{(resent == 1 ? "" : "s")} on channel {Channel}.");
@@ -308,7 +308,7 @@ public sealed class PartControlsPanel : Grid
     /// <summary>Refreshes the knob tooltips/names from the macro settings (after Edit Macros).</summary>
     public void RefreshMacroLabels()
     {
-        for (var m = 0; m < 4; m++)
+        for (var m = 0; m < PartControls.NumMacros; m++)
         {
             var macro = settings.Macros[m];
             var targets = macro.Targets.Where(t => t.Control >= 0 && t.Control < count)

@@ -172,7 +172,7 @@ public sealed class PartEqWindow : Window
             return;
         var error = isMaster
             ? (partEqOffset == 0
-                ? link.Write(Integra7Addresses.StudioSetCommon, 66, new[] { (byte)value })
+                ? link.Write(Integra7Addresses.StudioSetCommon, Integra7Addresses.CommonMasterEqSwitch, new[] { (byte)value })
                 : link.Write(block, partEqOffset - 1, new[] { (byte)value }))
             : link.Write(block, partEqOffset, new[] { (byte)value });
         status.Text = error == null
@@ -186,15 +186,15 @@ public sealed class PartEqWindow : Window
         byte[]? values;
         if (isMaster)
         {
-            var eq = await link.ReadAsync(block, 7, 600);
-            var sw = await link.ReadAsync(Integra7Addresses.StudioSetCommon, 84, 600);
+            var eq = await link.ReadAsync(block, Integra7Addresses.StudioSetMasterEqSize, 600);
+            var sw = await link.ReadAsync(Integra7Addresses.StudioSetCommon, Integra7Addresses.StudioSetCommonSize, 600);
             values = eq == null || sw == null || eq.Length < 7 || sw.Length <= 66
                 ? null
-                : new byte[] { sw[66], eq[0], eq[1], eq[2], eq[3], eq[4], eq[5], eq[6] };
+                : new byte[] { sw[Integra7Addresses.CommonMasterEqSwitch], eq[0], eq[1], eq[2], eq[3], eq[4], eq[5], eq[6] };
         }
         else
         {
-            values = await link.ReadAsync(block, 8, 600);
+            values = await link.ReadAsync(block, Integra7Addresses.StudioSetPartEqSize, 600);
         }
         if (values == null || values.Length < 8)
         {

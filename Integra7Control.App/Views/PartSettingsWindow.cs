@@ -163,7 +163,7 @@ public sealed class PartSettingsWindow : Window
     private async Task ReadAsync()
     {
         status.Text = $"Reading part {part + 1}...";
-        var p = await link.ReadAsync(Integra7Addresses.StudioSetPart(part), 77, 600);
+        var p = await link.ReadAsync(Integra7Addresses.StudioSetPart(part), Integra7Addresses.StudioSetPartSize, 600);
         if (p is null || p.Length <= 27)
         {
             status.Text = $"Could not read part {part + 1} from the Integra-7 (check the MIDI In port).";
@@ -171,13 +171,13 @@ public sealed class PartSettingsWindow : Window
             return;
         }
 
-        octave.Value = Clamp(p[27] - 64, -3, 3);
-        coarse.Value = Clamp(p[11] - 64, -48, 48);
-        fine.Value = Clamp(p[12] - 64, -50, 50);
-        monoPoly.SelectedIndex = Clamp(p[13], 0, 2);
-        legato.SelectedIndex = Clamp(p[14], 0, 2);
-        bendRange.SelectedIndex = Clamp(p[15], 0, 25);
-        portaSwitch.SelectedIndex = Clamp(p[16], 0, 2);
+        octave.Value = Clamp(p[Integra7Addresses.PartOctaveShift] - 64, -3, 3);
+        coarse.Value = Clamp(p[Integra7Addresses.PartCoarseTune] - 64, -48, 48);
+        fine.Value = Clamp(p[Integra7Addresses.PartFineTune] - 64, -50, 50);
+        monoPoly.SelectedIndex = Clamp(p[Integra7Addresses.PartMonoPoly], 0, 2);
+        legato.SelectedIndex = Clamp(p[Integra7Addresses.PartLegato], 0, 2);
+        bendRange.SelectedIndex = Clamp(p[Integra7Addresses.PartBendRange], 0, 25);
+        portaSwitch.SelectedIndex = Clamp(p[Integra7Addresses.PartPortaSwitch], 0, 2);
         var pt = (p[17] & 15) * 16 + (p[18] & 15);
         portaTimeTone.IsChecked = pt >= 128;
         portaTime.Value = Clamp(pt, 0, 127);
@@ -208,23 +208,23 @@ public sealed class PartSettingsWindow : Window
         var address = Integra7Addresses.StudioSetPart(part);
         string? error = null;
         if (ReferenceEquals(changed, octave))
-            error = link.Write(address, 27, (byte)(64 + Num(octave)));
+            error = link.Write(address, Integra7Addresses.PartOctaveShift, (byte)(64 + Num(octave)));
         else if (ReferenceEquals(changed, coarse))
-            error = link.Write(address, 11, (byte)(64 + Num(coarse)));
+            error = link.Write(address, Integra7Addresses.PartCoarseTune, (byte)(64 + Num(coarse)));
         else if (ReferenceEquals(changed, fine))
-            error = link.Write(address, 12, (byte)(64 + Num(fine)));
+            error = link.Write(address, Integra7Addresses.PartFineTune, (byte)(64 + Num(fine)));
         else if (ReferenceEquals(changed, monoPoly) && monoPoly.SelectedIndex >= 0)
-            error = link.Write(address, 13, (byte)monoPoly.SelectedIndex);
+            error = link.Write(address, Integra7Addresses.PartMonoPoly, (byte)monoPoly.SelectedIndex);
         else if (ReferenceEquals(changed, legato) && legato.SelectedIndex >= 0)
-            error = link.Write(address, 14, (byte)legato.SelectedIndex);
+            error = link.Write(address, Integra7Addresses.PartLegato, (byte)legato.SelectedIndex);
         else if (ReferenceEquals(changed, bendRange) && bendRange.SelectedIndex >= 0)
-            error = link.Write(address, 15, (byte)bendRange.SelectedIndex);
+            error = link.Write(address, Integra7Addresses.PartBendRange, (byte)bendRange.SelectedIndex);
         else if (ReferenceEquals(changed, portaSwitch) && portaSwitch.SelectedIndex >= 0)
-            error = link.Write(address, 16, (byte)portaSwitch.SelectedIndex);
+            error = link.Write(address, Integra7Addresses.PartPortaSwitch, (byte)portaSwitch.SelectedIndex);
         else if (ReferenceEquals(changed, portaTime) || ReferenceEquals(changed, portaTimeTone))
         {
             var pt = portaTimeTone.IsChecked == true ? 128 : Num(portaTime);
-            error = link.Write(address, 17, (byte)(pt >> 4), (byte)(pt & 15));
+            error = link.Write(address, Integra7Addresses.PartPortaTime, (byte)(pt >> 4), (byte)(pt & 15));
         }
 
         status.Text = error is null

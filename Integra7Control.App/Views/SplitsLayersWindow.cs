@@ -138,12 +138,12 @@ public sealed class SplitsLayersWindow : Window
         row.Children.Add(bar);
         bars[p] = bar;
 
-        keyFadeLo[p] = MakeNumber(row, 3, 0, 127, part, 31);
-        keyFadeHi[p] = MakeNumber(row, 4, 0, 127, part, 32);
-        velLo[p] = MakeNumber(row, 5, 1, 127, part, 33);
-        velHi[p] = MakeNumber(row, 6, 1, 127, part, 34);
-        velFadeLo[p] = MakeNumber(row, 7, 0, 127, part, 35);
-        velFadeHi[p] = MakeNumber(row, 8, 0, 127, part, 36);
+        keyFadeLo[p] = MakeNumber(row, 3, 0, 127, part, Integra7Addresses.PartKeyFadeLower);
+        keyFadeHi[p] = MakeNumber(row, 4, 0, 127, part, Integra7Addresses.PartKeyFadeUpper);
+        velLo[p] = MakeNumber(row, 5, 1, 127, part, Integra7Addresses.PartVelLower);
+        velHi[p] = MakeNumber(row, 6, 1, 127, part, Integra7Addresses.PartVelUpper);
+        velFadeLo[p] = MakeNumber(row, 7, 0, 127, part, Integra7Addresses.PartVelFadeLower);
+        velFadeHi[p] = MakeNumber(row, 8, 0, 127, part, Integra7Addresses.PartVelFadeUpper);
         return row;
     }
 
@@ -170,22 +170,22 @@ public sealed class SplitsLayersWindow : Window
             lastPart = part;
 
             int value = (int)box.Value.Value;
-            if (offset == 33 && velHi[part].Value is { } h && h < value)
+            if (offset == Integra7Addresses.PartVelLower && velHi[part].Value is { } h && h < value)
             {
                 velHi[part].Value = value;
             }
 
-            if (offset == 34 && velLo[part].Value is { } l && l > value)
+            if (offset == Integra7Addresses.PartVelUpper && velLo[part].Value is { } l && l > value)
             {
                 velLo[part].Value = value;
             }
 
-            if (offset == 31)
+            if (offset == Integra7Addresses.PartKeyFadeLower)
             {
                 bars[part].FadeLower = value;
             }
 
-            if (offset == 32)
+            if (offset == Integra7Addresses.PartKeyFadeUpper)
             {
                 bars[part].FadeUpper = value;
             }
@@ -207,7 +207,7 @@ public sealed class SplitsLayersWindow : Window
     private string? SendRange(int part)
     {
         var bar = bars[part];
-        string? error = link.Write(Integra7Addresses.StudioSetPart(part), 29, new byte[] { (byte)bar.Lower, (byte)bar.Upper });
+        string? error = link.Write(Integra7Addresses.StudioSetPart(part), Integra7Addresses.PartKeyLower, new byte[] { (byte)bar.Lower, (byte)bar.Upper });
         status.Text = error is null
             ? $"Part {part + 1} key range {Integra7Addresses.NoteName(bar.Lower)} - {Integra7Addresses.NoteName(bar.Upper)}. (WRITE the Studio Set to keep it.)"
             : "Could not send: " + error;
@@ -224,7 +224,7 @@ public sealed class SplitsLayersWindow : Window
         velLo[part].Value = 1;
         velHi[part].Value = 127;
         loading = reads > 0;
-        error = link.Write(Integra7Addresses.StudioSetPart(part), 33, new byte[] { 1, 127 }) ?? error;
+        error = link.Write(Integra7Addresses.StudioSetPart(part), Integra7Addresses.PartVelLower, new byte[] { 1, 127 }) ?? error;
         status.Text = error is null ? $"Part {part + 1} set to the full keyboard and all velocities." : "Could not send: " + error;
     }
 
@@ -238,7 +238,7 @@ public sealed class SplitsLayersWindow : Window
         {
             for (int p = 0; p < 16; p++)
             {
-                var data = await link.ReadAsync(Integra7Addresses.StudioSetPart(p), 77, 600);
+                var data = await link.ReadAsync(Integra7Addresses.StudioSetPart(p), Integra7Addresses.StudioSetPartSize, 600);
                 bool hasData = data is not null && data.Length > 36;
                 foreach (var control in new Control[] { bars[p], keyFadeLo[p], keyFadeHi[p], velLo[p], velHi[p], velFadeLo[p], velFadeHi[p] })
                 {
@@ -248,17 +248,17 @@ public sealed class SplitsLayersWindow : Window
                 if (hasData)
                 {
                     read++;
-                    bars[p].Lower = data![29];
-                    bars[p].Upper = data[30];
-                    bars[p].FadeLower = data[31];
-                    bars[p].FadeUpper = data[32];
+                    bars[p].Lower = data![Integra7Addresses.PartKeyLower];
+                    bars[p].Upper = data[Integra7Addresses.PartKeyUpper];
+                    bars[p].FadeLower = data[Integra7Addresses.PartKeyFadeLower];
+                    bars[p].FadeUpper = data[Integra7Addresses.PartKeyFadeUpper];
                     bars[p].InvalidateVisual();
-                    keyFadeLo[p].Value = data[31];
-                    keyFadeHi[p].Value = data[32];
-                    velLo[p].Value = Math.Max(1, (int)data[33]);
-                    velHi[p].Value = Math.Max(1, (int)data[34]);
-                    velFadeLo[p].Value = data[35];
-                    velFadeHi[p].Value = data[36];
+                    keyFadeLo[p].Value = data[Integra7Addresses.PartKeyFadeLower];
+                    keyFadeHi[p].Value = data[Integra7Addresses.PartKeyFadeUpper];
+                    velLo[p].Value = Math.Max(1, (int)data[Integra7Addresses.PartVelLower]);
+                    velHi[p].Value = Math.Max(1, (int)data[Integra7Addresses.PartVelUpper]);
+                    velFadeLo[p].Value = data[Integra7Addresses.PartVelFadeLower];
+                    velFadeHi[p].Value = data[Integra7Addresses.PartVelFadeUpper];
                 }
             }
         }

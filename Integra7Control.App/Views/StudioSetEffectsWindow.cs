@@ -67,9 +67,9 @@ public sealed class StudioSetEffectsWindow : Window
             "Thickens / shimmers the sound. Each part's amount = its mixer C knob.");
 
         reverbOn.IsCheckedChanged += (_, _) =>
-            Send(Integra7Addresses.StudioSetCommon, 64, reverbOn.IsChecked == true ? 1 : 0);
+            Send(Integra7Addresses.StudioSetCommon, Integra7Addresses.CommonReverbSwitch, reverbOn.IsChecked == true ? 1 : 0);
         chorusOn.IsCheckedChanged += (_, _) =>
-            Send(Integra7Addresses.StudioSetCommon, 65, chorusOn.IsChecked == true ? 1 : 0);
+            Send(Integra7Addresses.StudioSetCommon, Integra7Addresses.CommonChorusSwitch, chorusOn.IsChecked == true ? 1 : 0);
         reverbType.SelectionChanged += (_, _) =>
         {
             if (reverbType.SelectedIndex >= 0)
@@ -210,9 +210,9 @@ public sealed class StudioSetEffectsWindow : Window
 
         // Whole blocks: the common through Reverb On (byte 64) / Chorus On (65),
         // and each effect's block, of which Type and Level are used.
-        var common = await link.ReadAsync(Integra7Addresses.StudioSetCommon, 84, 600);
-        var reverb = await link.ReadAsync(Integra7Addresses.StudioSetReverb, 99, 600);
-        var chorus = await link.ReadAsync(Integra7Addresses.StudioSetChorus, 84, 600);
+        var common = await link.ReadAsync(Integra7Addresses.StudioSetCommon, Integra7Addresses.StudioSetCommonSize, 600);
+        var reverb = await link.ReadAsync(Integra7Addresses.StudioSetReverb, Integra7Addresses.StudioSetReverbSize, 600);
+        var chorus = await link.ReadAsync(Integra7Addresses.StudioSetChorus, Integra7Addresses.StudioSetChorusSize, 600);
         if (common == null || reverb == null || chorus == null
             || common.Length <= 65 || reverb.Length < 2 || chorus.Length < 2)
         {
@@ -221,8 +221,8 @@ public sealed class StudioSetEffectsWindow : Window
             return;
         }
 
-        reverbOn.IsChecked = common[64] != 0;
-        chorusOn.IsChecked = common[65] != 0;
+        reverbOn.IsChecked = common[Integra7Addresses.CommonReverbSwitch] != 0;
+        chorusOn.IsChecked = common[Integra7Addresses.CommonChorusSwitch] != 0;
         reverbType.SelectedIndex = Math.Min(reverb[0], ReverbTypes.Length - 1);
         chorusType.SelectedIndex = Math.Min(chorus[0], ChorusTypes.Length - 1);
         reverbLevel.Value = Math.Min((int)reverb[1], 127);
