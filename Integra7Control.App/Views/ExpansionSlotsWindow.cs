@@ -6,6 +6,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Integra7Control.App.Theme;
+using Integra7Control.Core.Settings;
 using Integra7Control.Core.Sounds;
 
 namespace Integra7Control.App.Views;
@@ -16,7 +17,7 @@ namespace Integra7Control.App.Views;
 public sealed class ExpansionSlotsWindow : Window
 {
     static readonly string[] Letters = { "A", "B", "C", "D" };
-    readonly ComboBox[] boxes = new ComboBox[4];
+    readonly ComboBox[] boxes = new ComboBox[WorkbenchSettings.NumSlots];
     readonly Func<int[], string?> loadIntoIntegra7;
     readonly TextBlock status = new() { TextWrapping = TextWrapping.Wrap, Margin = new(0, 10, 0, 0) };
 
@@ -36,7 +37,7 @@ public sealed class ExpansionSlotsWindow : Window
         items.AddRange(SoundList.Expansions.Select(e => e.DisplayName));
 
         var grid = new Grid { ColumnDefinitions = new("Auto,*"), Margin = new(0, 4, 0, 4) };
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < WorkbenchSettings.NumSlots; i++)
         {
             grid.RowDefinitions.Add(new RowDefinition(GridLength.Auto));
             var letter = new TextBlock { Text = $"Slot {Letters[i]}:", VerticalAlignment = VerticalAlignment.Center, Margin = new(0, 4, 12, 4) };

@@ -33,11 +33,11 @@ public sealed class PreviewOptionsWindow : Window
 
         var modes = new (string Label, int Mode)[]
         {
-            ("A short phrase - a scale up and down, or a beat for drum kits (as the VST)", 4),
-            ("Notes up a scale (set the notes and timing below)", 0),
-            ("The sample piano loop", 1),
-            ("The sample drum loop", 2),
-            ("Your own MIDI file:", 3)
+            ("A short phrase - a scale up and down, or a beat for drum kits (as the VST)", WorkbenchSettings.PreviewModePhrase),
+            ("Notes up a scale (set the notes and timing below)", WorkbenchSettings.PreviewModeScale),
+            ("The sample piano loop", WorkbenchSettings.PreviewModePianoLoop),
+            ("The sample drum loop", WorkbenchSettings.PreviewModeDrumLoop),
+            ("Your own MIDI file:", WorkbenchSettings.PreviewModeUserFile)
         };
 
         var modeBox = new StackPanel { Spacing = 4 };

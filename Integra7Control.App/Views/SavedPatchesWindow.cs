@@ -144,7 +144,7 @@ public sealed class SavedPatchesWindow : Window
         if (patches.Count == 0)
             rows.Children.Add(new TextBlock { Text = "No saved patches yet.", Margin = new Thickness(10) });
 
-        count.Text = $"{patches.Count} / {256} patches";
+        count.Text = $"{patches.Count} / {WorkbenchSettings.SavedPatchesMax} patches";
     }
 
     private void Move(int index, int delta)

@@ -155,7 +155,7 @@ public sealed class UserStudioSetsWindow : Window
     private readonly TextBlock[,] cells = new TextBlock[8, 4];
     private readonly NumericUpDown firstBox = new()
     {
-        Minimum = 17, Maximum = 57, Increment = 1, FormatString = "0", Width = 120
+        Minimum = WorkbenchSettings.FirstAllowedStudioSet, Maximum = 57, Increment = 1, FormatString = "0", Width = 120
     };
     private readonly TextBlock firstRange = new()
     {
@@ -370,12 +370,12 @@ public sealed class UserStudioSetsWindow : Window
     /// connected and allows edits. Returns false (and says why) otherwise.</summary>
     private async Task<bool> Ready(int targetStudioSet)
     {
-        if (targetStudioSet is > 0 and < 17)
+        if (targetStudioSet is > 0 and < WorkbenchSettings.FirstAllowedStudioSet)
         {
             await Dialogs.ShowMessage(this, "User Studio Sets",
                 "Studio Set " + targetStudioSet + " is one of Roland's factory Studio Sets (1-16" +
                 ") and is protected.\n\nUser sets must use Studio Sets " +
-                17 + "-" + 64 + ".");
+                WorkbenchSettings.FirstAllowedStudioSet + "-" + 64 + ".");
             return false;
         }
         var problem = host.CheckStudioSetConnection();
@@ -391,7 +391,7 @@ public sealed class UserStudioSetsWindow : Window
     /// checks that it worked by reading the name back.</summary>
     private async Task<bool> WriteOnIntegra7(int number, string name, string userLabel)
     {
-        if (number < 17)
+        if (number < WorkbenchSettings.FirstAllowedStudioSet)
         {
             return false;
         }

@@ -44,18 +44,18 @@ public sealed class VersionHistoryWindow : Window
             FontSize = 12,
         };
 
-        var select = new Button
+        var close = new Button
         {
             Content = "Close",
             MinWidth = 90,
             HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center,
         };
-        select.Classes.Add("accent");
-        select.Click += (_, _) => Close();
+        close.Classes.Add("accent");
+        close.Click += (_, _) => Close();
 
         var buttons = new DockPanel { Margin = new Avalonia.Thickness(0, 10, 0, 0) };
-        DockPanel.SetDock(select, Dock.Right);
-        buttons.Children.Add(select);
+        DockPanel.SetDock(close, Dock.Right);
+        buttons.Children.Add(close);
         buttons.Children.Add(showOnStartup);
 
         var panel = new DockPanel { Margin = new Avalonia.Thickness(14) };
