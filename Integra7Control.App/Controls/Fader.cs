@@ -78,7 +78,7 @@ public sealed class Fader : Control
     {
         var p = ThemeManager.Current;
         double a = IsEffectivelyEnabled ? 1.0 : 0.45;
-        double baseCx = Bounds.Width, w = Bounds.Width, cx = baseCx / 2.0;
+        double w = Bounds.Width, cx = w / 2.0;
 
         // transparent backing keeps the whole widget clickable
         g.DrawRectangle(Brushes.Transparent, null, new Rect(Bounds.Size));
@@ -105,7 +105,7 @@ public sealed class Fader : Control
                             new Rect(cx - 3, cy, 6, TrackBottom - cy), 3, 3);
 
         // broadcast-desk cap: a wide grip with an accent level line across it
-        var cap = new Rect(cx - baseCx * 0.42, cy - CapHeight / 2, baseCx * 0.84, CapHeight);
+        var cap = new Rect(cx - w * 0.42, cy - CapHeight / 2, w * 0.84, CapHeight);
         bool lit = hover || dragging;
         g.DrawRectangle(new SolidColorBrush(Palette.C(p.KnobFace), a),
             new Pen(new SolidColorBrush(Palette.C(lit ? p.Accent : p.KnobBorder), a), lit ? 1.5 : 1),

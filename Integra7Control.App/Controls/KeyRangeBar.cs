@@ -4,7 +4,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform;
 using Integra7Control.App.Theme;
-using CoreSvc = Integra7Control.Core.Midi.Integra7Addresses;
+using Integra7Control.Core.Midi;
 
 namespace Integra7Control.App.Controls;
 
@@ -71,7 +71,7 @@ public sealed class KeyRangeBar : Control
         {
             for (int oct = 0; oct < 128; oct += 12)
             {
-                var t = new FormattedText(CoreSvc.NoteName(oct), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+                var t = new FormattedText(Integra7Addresses.NoteName(oct), System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                     new Typeface(ThemeManager.UiFont, FontStyle.Normal, FontWeight.Normal), 10, ThemeManager.Brush(p.Text));
                 g.DrawText(t, new Point(oct * kw + 2, h - t.Height));
             }
@@ -100,7 +100,7 @@ public sealed class KeyRangeBar : Control
         g.DrawLine(edge, new Point(x1, 2), new Point(x1, h - 2));
 
         {
-            var summary = new FormattedText($"{CoreSvc.NoteName(lo)} - {CoreSvc.NoteName(hi)}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
+            var summary = new FormattedText($"{Integra7Addresses.NoteName(lo)} - {Integra7Addresses.NoteName(hi)}", System.Globalization.CultureInfo.CurrentCulture, FlowDirection.LeftToRight,
                 new Typeface(ThemeManager.UiFont, FontStyle.Normal, FontWeight.Bold), 10, textBrush);
             double mid = Math.Max(1, Math.Min(w - summary.Width - 1, (x0 + x1 - summary.Width) / 2.0));
             g.DrawText(summary, new Point(mid, (h - summary.Height) / 2));

@@ -20,8 +20,8 @@ public sealed class Knob : Control
     public int DefaultValue { get; set; } = 64;
     public bool ArcFromCenter { get; set; }
 
-    private const double StartAngle = 3.7699111843077517;
-    private const double EndAngle = 8.79645943005142;
+    private const double StartAngle = Math.PI * 1.2;
+    private const double EndAngle = Math.PI * 2.8;
 
     private int value;
     private bool dragging, hover;
@@ -94,12 +94,12 @@ public sealed class Knob : Control
 
         g.DrawGeometry(null, ArcPen(p.KnobTrack), Arc(centre, radius, StartAngle, EndAngle));
 
-        double pt = StartAngle + Position * (EndAngle - StartAngle);
+        double valueAngle = StartAngle + Position * (EndAngle - StartAngle);
         double refAngle = StartAngle;
         if (ArcFromCenter)
             refAngle = StartAngle + (Maximum > Minimum ? (double)(DefaultValue - Minimum) / (Maximum - Minimum) : 0.5) * (EndAngle - StartAngle);
-        if (Math.Abs(pt - refAngle) > 0.01)
-            g.DrawGeometry(null, ArcPen(p.Accent), Arc(centre, radius, refAngle, pt));
+        if (Math.Abs(valueAngle - refAngle) > 0.01)
+            g.DrawGeometry(null, ArcPen(p.Accent), Arc(centre, radius, refAngle, valueAngle));
 
         bool active = hover || dragging;
         g.DrawEllipse(ThemeManager.Brush(p.KnobFace), new Pen(new SolidColorBrush(Palette.C(active ? p.Accent : p.KnobBorder), alpha)),
@@ -107,7 +107,7 @@ public sealed class Knob : Control
 
         double pillDistance = innerRadius * 0.62;
         double pillRadius = Math.Max(2.5, innerRadius * 0.19);
-        Point pill = OnCircle(centre, pillDistance, pt);
+        Point pill = OnCircle(centre, pillDistance, valueAngle);
         g.DrawEllipse(new SolidColorBrush(Palette.C(p.Accent), alpha), null, pill, pillRadius, pillRadius);
     }
 

@@ -195,7 +195,7 @@ public static class ThemeManager
     public static int CurrentStyle { get; private set; }
 
     /// <summary>The colours currently applied.</summary>
-    public static Palette Current { get; private set; } = Palette.Get(0);
+    public static Palette Current { get; private set; } = Palette.Get(Palette.WindowsLight);
 
     /// <summary>Raised after a style has been applied, so the drawn controls repaint.</summary>
     public static event Action? Changed;

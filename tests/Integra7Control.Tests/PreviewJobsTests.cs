@@ -7,7 +7,7 @@ using Integra7Control.Core.Settings;
 
 namespace Integra7Control.Tests;
 
-/// <summary>Jobs 5, 6, 9 and 10: previews, Play Entire List, Single Patch and Sound Banks.</summary>
+/// <summary>Previews, Play Entire List, Single Patch and Sound Banks.</summary>
 public class PreviewJobsTests
 {
     private static void QuickScale(WorkbenchSettings s)

@@ -10,7 +10,7 @@ using Integra7Control.Core.Settings;
 
 namespace Integra7Control.Tests;
 
-/// <summary>Jobs 12 and 13: the Studio Set panel, the Part Controls and the Macros.</summary>
+/// <summary>The Studio Set panel, the Part Controls and the Macros.</summary>
 public class StudioSetPanelTests
 {
     [AvaloniaFact]
