@@ -352,12 +352,12 @@ public partial class MainWindow : Window, IStudioSetHost
     // ---- expansion slots ------------------------------------------------------
     void UpdateSlotLabels()
     {
-        var boxes = new[] { SlotA, SlotB, SlotC, SlotD };
+        var labels = new[] { SlotA, SlotB, SlotC, SlotD };
         var letters = new[] { "A", "B", "C", "D" };
         for (int i = 0; i < WorkbenchSettings.NumSlots; i++)
         {
             var e = SoundList.FindExpansion(settings.Slots[i]);
-            boxes[i].Text = "Slot " + letters[i] + ":  " + (e?.DisplayName ?? "(empty / not identified)");
+            labels[i].Text = "Slot " + letters[i] + ":  " + (e?.DisplayName ?? "(empty / not identified)");
         }
     }
 
@@ -427,7 +427,7 @@ public partial class MainWindow : Window, IStudioSetHost
         if (openTile >= 0 && openTile < SoundList.Families.Count && (SearchBox.Text ?? "") == ""
             && SelectedBankGroup >= 0)
         {
-            openTile = TileBank;
+            openTile = TileSoundBank;
             RebuildCategoryBox();
         }
         ApplyFilter();
@@ -445,7 +445,7 @@ public partial class MainWindow : Window, IStudioSetHost
             if (SelectedBankGroup >= 0)
             {
                 // With a bank chosen, go back to that bank's list.
-                openTile = TileBank;
+                openTile = TileSoundBank;
                 RebuildCategoryBox();
                 ApplyFilter();
             }
@@ -481,12 +481,6 @@ public partial class MainWindow : Window, IStudioSetHost
         ApplyFilter();
         ToneList.Focus();
     }
-
-    /// <summary>The list of the bank chosen in the bank drop-down.</summary>
-    const int TileBank = 1003;
-
-    /// <summary>The list of the one bank given by bankMsb:bankLsb.</summary>
-    const int OneBankHere = 1004;
 
     void OnBack(object sender, RoutedEventArgs e)
     {
@@ -544,17 +538,17 @@ public partial class MainWindow : Window, IStudioSetHost
     void UpdateTiles()
     {
         int bankGroup = SelectedBankGroup;
-        bool count(Tone t) => bankGroup < 0 || t.Group == bankGroup;   // the bank the tile will show
+        bool inBank(Tone t) => bankGroup < 0 || t.Group == bankGroup;   // the bank the tile will show
 
         var counts = new int[SoundList.Families.Count];
         foreach (var t in soundList.Tones)
-            if (t.Family >= 0 && t.Family < counts.Length && count(t)) counts[t.Family]++;
+            if (t.Family >= 0 && t.Family < counts.Length && inBank(t)) counts[t.Family]++;
 
-        int favs(List<string> keys) => keys.Select(soundList.FindTone).Count(t => t != null && count(t));
+        int countInBank(List<string> keys) => keys.Select(soundList.FindTone).Count(t => t != null && inBank(t));
         var tiles = new List<CategoryGrid.Tile>
         {
-            new CategoryGrid.Tile(TileFavourites, "Favourites", favs(settings.Favourites), TileIcon.Favourites),
-            new CategoryGrid.Tile(TileRecent, "Recent", favs(recent), TileIcon.Recent)
+            new CategoryGrid.Tile(TileFavourites, "Favourites", countInBank(settings.Favourites), TileIcon.Favourites),
+            new CategoryGrid.Tile(TileRecent, "Recent", countInBank(recent), TileIcon.Recent)
         };
         for (int i = 0; i < SoundList.Families.Count; i++)
             tiles.Add(new CategoryGrid.Tile(i, SoundList.Families[i].Name, counts[i], (TileIcon)i));
@@ -585,7 +579,7 @@ public partial class MainWindow : Window, IStudioSetHost
             category = SoundList.Families[openTile].Categories[CategoryBox.SelectedIndex - 1];
         string[] words = (SearchBox.Text ?? "").ToLowerInvariant()
             .Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        if (openTile == TileBank && bankGroup < 0) openTile = -1;   // the only bank went away
+        if (openTile == TileSoundBank && bankGroup < 0) openTile = -1;   // the only bank went away
 
         // Idle entry list: search box empty and no tile open -> tiles page.
         if (openTile < 0 && words.Length == 0)
@@ -597,7 +591,7 @@ public partial class MainWindow : Window, IStudioSetHost
             return;
         }
 
-        bool oneBank = openTile == OneBankHere;
+        bool oneBank = openTile == TileBank;
 
         var candidates = new List<Tone>();
         string header;
@@ -616,15 +610,15 @@ public partial class MainWindow : Window, IStudioSetHost
             if (oneBank) header = "Bank " + bankMsb + ":" + bankLsb + "  -  " + soundList.DescribeBank(bankMsb, bankLsb);
             else if (openTile == TileStudioSets) header = "Studio Sets";
             else if (family) header = SoundList.Families[openTile].Name;
-            else if (openTile == TileBank) header = soundList.GroupNames[bankGroup];
+            else if (openTile == TileSoundBank) header = soundList.GroupNames[bankGroup];
             else header = "Search results";
             foreach (var t in tones)
             {
-                bool base_ = oneBank ? (t.Msb == bankMsb && t.Lsb == bankLsb)
+                bool inOpenList = oneBank ? (t.Msb == bankMsb && t.Lsb == bankLsb)
                            : openTile == TileStudioSets ? t.IsStudioSet
                            : family ? t.Family == openTile
                            : !t.IsStudioSet;
-                if (base_ && PassesFilters(t)) candidates.Add(t);
+                if (inOpenList && PassesFilters(t)) candidates.Add(t);
             }
         }
 
@@ -646,7 +640,7 @@ public partial class MainWindow : Window, IStudioSetHost
 
         if (category.Length > 0) header += "   -   " + category;
         if (words.Length > 0) header += "   -   \"" + (SearchBox.Text ?? "").Trim() + "\"";
-        if (bankGroup >= 0 && !oneBank && openTile != TileStudioSets && openTile != TileBank)
+        if (bankGroup >= 0 && !oneBank && openTile != TileStudioSets && openTile != TileSoundBank)
             header += "   -   " + soundList.GroupNames[bankGroup];   // family or search, narrowed to a bank
         ListTitle.Text = header + "   (" + candidates.Count + ")";
 

@@ -103,7 +103,7 @@ public partial class MainWindow : Window, IStudioSetHost
             return;
         }
         byte[] tone = { (byte)(t.Msb & 0x7F), (byte)(t.Lsb & 0x7F), (byte)((t.Patch - 1) & 0x7F) };
-        string? error = midi.WriteData(Integra7Midi.Offset(Integra7Addresses.StudioSetPart(p), 6), tone);
+        string? error = midi.WriteData(Integra7Midi.Offset(Integra7Addresses.StudioSetPart(p), Integra7Addresses.PartBankMsb), tone);
         if (error != null)
         {
             SetStatus($"Could not put the tone on the part: {error}", sticky: true);
@@ -529,7 +529,7 @@ public partial class MainWindow : Window, IStudioSetHost
         lastSearch = "";
         BankBox.SelectedIndex = 0;
         initialising = false;
-        openTile = OneBankHere;
+        openTile = TileBank;
         RebuildCategoryBox();
         ApplyFilter();
         Activate();
