@@ -227,25 +227,25 @@ namespace Integra7Control.App.Views
             UpdatePartControlsTitle();
         }
 
-        // The double-click tile: which part the channel sliders are for.
+        // The Part Controls' title: which part the knobs are for.
         private void UpdatePartControlsTitle()
         {
             if (PartControlsTitle == null) return;
             int channel = settings.PartChannel;
 
-            var open = new List<int>();
+            var receiving = new List<int>();
             bool any = false;
             for (int i = 0; i < 16; i++)
             {
                 any |= parts[i].Read;
-                if (parts[i].Read && parts[i].ReceiveOn && parts[i].Channel == channel) open.Add(i);
+                if (parts[i].Read && parts[i].ReceiveOn && parts[i].Channel == channel) receiving.Add(i);
             }
 
             string who;
-            if (open.Count > 0)
-                who = "Studio Set " + (open.Count == 1 ? "part " + (open[0] + 1)
-                    : "parts " + string.Join(", ", open.Select(p => (p + 1).ToString()))) + "  -  "
-                    + parts[open[0]].ToneName + "  (channel " + channel + ")";
+            if (receiving.Count > 0)
+                who = "Studio Set " + (receiving.Count == 1 ? "part " + (receiving[0] + 1)
+                    : "parts " + string.Join(", ", receiving.Select(p => (p + 1).ToString()))) + "  -  "
+                    + parts[receiving[0]].ToneName + "  (channel " + channel + ")";
             else if (any)
                 who = "Channel " + channel + "  -  no Studio Set part receives on it";
             else
@@ -567,7 +567,7 @@ namespace Integra7Control.App.Views
         // sense, and longer (with its user tone name) than the one kept.
         private static bool BetterPartBlock(byte[] candidate, byte[]? kept)
         {
-            static bool Sane(byte[] b) => b.Length >= Integra7Addresses.StudioSetPartSize && b[0] <= 15 && b[1] <= 1;
+            static bool Sane(byte[] b) => b.Length >= Integra7Addresses.StudioSetPartSize && b[Integra7Addresses.PartReceiveChannel] <= 15 && b[Integra7Addresses.PartReceiveSwitch] <= 1;
             return Sane(candidate) && (kept == null || !Sane(kept) || candidate.Length > kept.Length);
         }
 
@@ -590,8 +590,8 @@ namespace Integra7Control.App.Views
                 if (block == null) { info.Read = false; continue; }
 
                 info.Read = true;
-                info.Channel = (block[0] & 15) + 1;
-                info.ReceiveOn = block[1] != 0;
+                info.Channel = (block[Integra7Addresses.PartReceiveChannel] & 15) + 1;
+                info.ReceiveOn = block[Integra7Addresses.PartReceiveSwitch] != 0;
                 info.Msb = block[6];
                 info.Lsb = block[7];
                 info.Patch = block[8] + 1;

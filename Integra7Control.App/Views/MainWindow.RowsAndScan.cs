@@ -97,14 +97,14 @@ public partial class MainWindow : Window, IStudioSetHost
         row.Patch = Cell(4);
         row.Grid = grid;
 
-        var toggle = new Button
+        var send = new Button
         {
             Content = (part + 1).ToString(),
             Classes = { "send" },
             HorizontalAlignment = HorizontalAlignment.Left,
             Margin = new Thickness(2, 0, 6, 0),
         };
-        toggle.Click += (_, e) =>
+        send.Click += (_, e) =>
         {
             e.Handled = true;
             SendPart(part);
@@ -132,7 +132,7 @@ public partial class MainWindow : Window, IStudioSetHost
             await TogglePartPreviewAsync(part);
         };
         row.Root = border;
-        return new StackPanel { Orientation = Orientation.Horizontal, Children = { toggle, border } };
+        return new StackPanel { Orientation = Orientation.Horizontal, Children = { send, border } };
     }
 
     /// <summary>Read the current Studio Set, then step all 64 registers so the picker can label them.</summary>
