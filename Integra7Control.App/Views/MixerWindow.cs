@@ -20,7 +20,7 @@ namespace Integra7Control.App.Views;
 /// double-click puts it back at its default.
 /// The Master strip on the right holds the Integra-7 master level and key
 /// shift. Touching a control tells the Integra-7 shortly afterwards, but the
-/// Studio Set is not saved - WRITE it on the Integra-7 to keep it. Incoming
+/// Studio Set is not saved - WRITE it on the Integra-7 to keep it. Part Controls'
 /// CC 10/91/93 values are shown on the strips that receive their channel.
 /// </summary>
 public sealed class MixerWindow : Window
@@ -57,8 +57,8 @@ public sealed class MixerWindow : Window
     readonly TextBlock[] numberLabels = new TextBlock[16];
     readonly int[] stripChannel = new int[16];   // 1-16
     readonly bool[] stripReceiveOn = new bool[16];
-    int targetChannel;                           // synth channel open in the editor (0 = none)
-    int playingChannel;                          // last pattern event (0 = nothing)
+    int targetChannel;                           // the Part channel (0 = none)
+    int playingChannel;                          // the channel a preview plays on (0 = nothing)
 
     readonly Knob keyShiftKnob = new()
     {
@@ -120,15 +120,15 @@ public sealed class MixerWindow : Window
 
         status.WithClass("sub");
 
-        var strips = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
+        var stripRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 3 };
         for (int p = 0; p < 16; p++)
         {
             pendingLevel[p] = pendingPan[p] = pendingRev[p] = pendingCho[p] = -1;
-            strips.Children.Add(BuildStrip(p));
+            stripRow.Children.Add(BuildStrip(p));
         }
         masterStrip = BuildMasterStrip();
         masterStrip.Margin = new Thickness(8, 0, 0, 0);
-        strips.Children.Add(masterStrip);
+        stripRow.Children.Add(masterStrip);
 
         var read = Btn("Read from Integra-7", "Read every part's mixer settings from the Integra-7.",
             () => { status.Text = "Reading the 16 parts..."; readParts(); });
@@ -158,7 +158,7 @@ public sealed class MixerWindow : Window
             {
                 HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
                 VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
-                Content = strips,
+                Content = stripRow,
             });
 
         sendTimer.Tick += (_, _) => FlushPending();
@@ -276,7 +276,7 @@ public sealed class MixerWindow : Window
             Height = StripHeight,
             CornerRadius = new CornerRadius(6),
             BorderThickness = new Thickness(1),
-            // A 5px band the notes of the current pattern event light up.
+            // A 5px band that lights up while a preview plays on the strip.
             Child = new Panel
             {
                 Children =
@@ -376,7 +376,7 @@ public sealed class MixerWindow : Window
     }
 
     /// <summary>Re-paints the strips for the theme's colours - their borders
-    /// mark the synth channel open in the editor.</summary>
+    /// mark the Part channel.</summary>
     void RefreshColours()
     {
         var palette = ThemeManager.Current;
@@ -406,7 +406,7 @@ public sealed class MixerWindow : Window
             numberLabels[p].ClearValue(TextBlock.ForegroundProperty);
             channelLabels[p].ClearValue(TextBlock.ForegroundProperty);
         }
-        // The currently sounding pattern event - lights up in the tone
+        // The currently sounding preview - lights up in the tone
         // colour, so it's still unmistakable inside the highlighted target.
         playBars[p].Background = ThemeManager.Brush(palette.CurrentTone);
         playBars[p].IsVisible = playingChannel > 0 && Receives(p, playingChannel);
@@ -417,10 +417,10 @@ public sealed class MixerWindow : Window
         ? stripReceiveOn[p] && stripChannel[p] == channel
         : p + 1 == channel;   // blank set - strip N is the conventional channel N
 
-    /// <summary>True when this strip is the target synth channel (0 = none).</summary>
+    /// <summary>True when this strip is the target Part channel (0 = none).</summary>
     bool IsTarget(int p) => targetChannel > 0 && Receives(p, targetChannel);
 
-    /// <summary>A controller moved on this synth channel - show the pan and
+    /// <summary>A controller moved on this channel - show the pan and
     /// send values actually being heard on the strips that receive it. A
     /// value still waiting to be sent from this window is not overwritten.</summary>
     public void ShowControllerValue(int channel, int cc, int value)
@@ -445,8 +445,8 @@ public sealed class MixerWindow : Window
     }
 
     /// <summary>
-    /// The synth channel open in the editor and the one sounding from a
-    /// pattern (0 = none); the strips are only repainted when either changes.
+    /// The Part channel and the one sounding from a
+    /// preview (0 = none); the strips are only repainted when either changes.
     /// </summary>
     public void SetHighlights(int target, int playing)
     {
@@ -602,7 +602,7 @@ public sealed class MixerWindow : Window
                     panLabels[p].Text = PanText(data[Integra7Addresses.PartPan]);
                 }
 
-                bool hasExtendedFields = data.Length > 41;   // mute/outputs are beyond the basic fields
+                bool hasExtendedFields = data.Length > Integra7Addresses.PartOutputAssign;   // mute/outputs are beyond the basic fields
                 revKnobs[p].IsEnabled = choKnobs[p].IsEnabled = muteButtons[p].IsEnabled = soloButtons[p].IsEnabled = outputBoxes[p].IsEnabled = hasExtendedFields;
                 if (hasExtendedFields)
                 {
@@ -615,13 +615,13 @@ public sealed class MixerWindow : Window
                 }
             }
 
-            if (common != null && common.Length > 63)
+            if (common != null && common.Length > Integra7Addresses.CommonSoloPart)
             {
                 int solo = common[Integra7Addresses.CommonSoloPart];
                 soloPart = solo is >= 0 and <= 16 ? solo : 0;
                 for (int p = 0; p < 16; p++) soloButtons[p].IsChecked = p + 1 == soloPart;
             }
-            if (system != null && system.Length > 5)
+            if (system != null && system.Length > Integra7Addresses.SystemMasterLevel)
             {
                 if (pendingKeyShift < 0)
                 {

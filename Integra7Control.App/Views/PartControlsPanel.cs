@@ -183,7 +183,7 @@ public sealed class PartControlsPanel : Grid
     {
         knob = new Knob { Width = 42, Height = 42, HorizontalAlignment = HorizontalAlignment.Center };
         valueText = new TextBlock { HorizontalAlignment = HorizontalAlignment.Center, FontSize = 12 };
-        var cell = new StackPanel
+        return new StackPanel
         {
             Margin = new Thickness(2, 2, 2, 4),
             Children =
@@ -193,7 +193,6 @@ public sealed class PartControlsPanel : Grid
                 valueText
             }
         };
-        return cell;
     }
 
     /// <summary>Sends one part control (switches are 0/127).</summary>

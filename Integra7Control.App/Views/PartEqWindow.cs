@@ -187,10 +187,10 @@ public sealed class PartEqWindow : Window
         if (isMaster)
         {
             var eq = await link.ReadAsync(block, Integra7Addresses.StudioSetMasterEqSize, 600);
-            var sw = await link.ReadAsync(Integra7Addresses.StudioSetCommon, Integra7Addresses.StudioSetCommonSize, 600);
-            values = eq == null || sw == null || eq.Length < 7 || sw.Length <= 66
+            var common = await link.ReadAsync(Integra7Addresses.StudioSetCommon, Integra7Addresses.StudioSetCommonSize, 600);
+            values = eq == null || common == null || eq.Length < Integra7Addresses.StudioSetMasterEqSize || common.Length <= Integra7Addresses.CommonMasterEqSwitch
                 ? null
-                : new byte[] { sw[Integra7Addresses.CommonMasterEqSwitch], eq[0], eq[1], eq[2], eq[3], eq[4], eq[5], eq[6] };
+                : new byte[] { common[Integra7Addresses.CommonMasterEqSwitch], eq[0], eq[1], eq[2], eq[3], eq[4], eq[5], eq[6] };
         }
         else
         {

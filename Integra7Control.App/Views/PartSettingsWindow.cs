@@ -164,7 +164,7 @@ public sealed class PartSettingsWindow : Window
     {
         status.Text = $"Reading part {part + 1}...";
         var p = await link.ReadAsync(Integra7Addresses.StudioSetPart(part), Integra7Addresses.StudioSetPartSize, 600);
-        if (p is null || p.Length <= 27)
+        if (p is null || p.Length <= Integra7Addresses.PartOctaveShift)
         {
             status.Text = $"Could not read part {part + 1} from the Integra-7 (check the MIDI In port).";
             loading = false;
@@ -178,7 +178,7 @@ public sealed class PartSettingsWindow : Window
         legato.SelectedIndex = Clamp(p[Integra7Addresses.PartLegato], 0, 2);
         bendRange.SelectedIndex = Clamp(p[Integra7Addresses.PartBendRange], 0, 25);
         portaSwitch.SelectedIndex = Clamp(p[Integra7Addresses.PartPortaSwitch], 0, 2);
-        var pt = (p[17] & 15) * 16 + (p[18] & 15);
+        var pt = (p[Integra7Addresses.PartPortaTime] & 15) * 16 + (p[Integra7Addresses.PartPortaTime + 1] & 15);
         portaTimeTone.IsChecked = pt >= 128;
         portaTime.Value = Clamp(pt, 0, 127);
         portaTime.IsEnabled = pt < 128;

@@ -239,7 +239,7 @@ public sealed class SplitsLayersWindow : Window
             for (int p = 0; p < 16; p++)
             {
                 var data = await link.ReadAsync(Integra7Addresses.StudioSetPart(p), Integra7Addresses.StudioSetPartSize, 600);
-                bool hasData = data is not null && data.Length > 36;
+                bool hasData = data is not null && data.Length > Integra7Addresses.PartVelFadeUpper;
                 foreach (var control in new Control[] { bars[p], keyFadeLo[p], keyFadeHi[p], velLo[p], velHi[p], velFadeLo[p], velFadeHi[p] })
                 {
                     control.IsEnabled = hasData;

@@ -214,7 +214,7 @@ public sealed class StudioSetEffectsWindow : Window
         var reverb = await link.ReadAsync(Integra7Addresses.StudioSetReverb, Integra7Addresses.StudioSetReverbSize, 600);
         var chorus = await link.ReadAsync(Integra7Addresses.StudioSetChorus, Integra7Addresses.StudioSetChorusSize, 600);
         if (common == null || reverb == null || chorus == null
-            || common.Length <= 65 || reverb.Length < 2 || chorus.Length < 2)
+            || common.Length <= Integra7Addresses.CommonChorusSwitch || reverb.Length < 2 || chorus.Length < 2)
         {
             status.Text = "Could not read the effects from the Integra-7 (check the MIDI In port).";
             loading = false;
