@@ -12,7 +12,7 @@ public class App : Application
 
     public override void OnFrameworkInitializationCompleted()
     {
-        ThemeManager.Apply(default);
+        ThemeManager.Apply(Palette.WindowsLight);
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
             desktop.MainWindow = new MainWindow();
         base.OnFrameworkInitializationCompleted();

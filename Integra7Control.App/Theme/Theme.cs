@@ -9,10 +9,10 @@ namespace Integra7Control.App.Theme;
 /// <summary>
 /// The user-selectable colour styles.
 ///
-/// The classifier grid and the instrument knobs are painted directly on to a
+/// The category grid and the instrument knobs are painted directly on to a
 /// surface with drawing calls, so they can only use colours that the program
 /// supplies itself. The rest of the interface - buttons, text boxes, combo
-/// boxes, checkboxes and the voice names - is made of stock Avalonia
+/// boxes, checkboxes and the tone names - is made of stock Avalonia
 /// controls, and those can be given their colours as resources. Restyling
 /// the application means doing both: pushing the palette into the resource
 /// dictionary, which re-colours all the controls, and repainting the drawn
@@ -45,8 +45,8 @@ public sealed class Palette
     public uint KnobBorder;
     public uint GridBackground;
 
-    // The classifier grid's tiles, which are drawn directly into the
-    // browser's canvas.
+    // The category grid's tiles, which are drawn directly into the
+    // grid's canvas.
     public uint Tile;
     public uint TileHover;
     public uint TileBorder;
@@ -56,7 +56,7 @@ public sealed class Palette
     /// <summary>The heart that marks a tone as a favourite.</summary>
     public uint Favourite;
 
-    /// <summary>The colour of the voice that matches the connected Integra-7.</summary>
+    /// <summary>The colour of the tone that matches the connected Integra-7.</summary>
     public uint CurrentTone;
 
     /// <summary>The colour of warnings.</summary>

@@ -12,7 +12,7 @@ public sealed class AboutWindow : Window
     public const string AppVersion = "2.0.0";
     public const string AppVersionDate = "November 1, 2026";
 
-    // Title + stacked details (web/mail lines plus phone), ended by the Close row.
+    // Title + stacked details (web/mail lines plus phone), ended by the OK row.
     public AboutWindow(string versionLabel, int toneCount, string settingsPath,
         Action<string> openUrl)
     {
@@ -31,10 +31,10 @@ public sealed class AboutWindow : Window
             Margin = new Thickness(0, 16, 0, 0) };
 
         // Button styled as a link to the version notes.
-        var whats = new Button { Content = "Version History", Classes = { "link" },
+        var historyLink = new Button { Content = "Version History", Classes = { "link" },
             FontSize = 13 };
-        ToolTip.SetTip(whats, "What's new in each version.");
-        whats.Click += (_, _) => Close("history");
+        ToolTip.SetTip(historyLink, "What's new in each version.");
+        historyLink.Click += (_, _) => Close("history");
 
         void AddLine(int r, string label, Control value)
         {
@@ -102,7 +102,7 @@ public sealed class AboutWindow : Window
         DockPanel.SetDock(ok, Dock.Right);
         bottom.Children.Add(ok);
         bottom.Children.Add(new StackPanel { Orientation = Orientation.Horizontal,
-            VerticalAlignment = VerticalAlignment.Center, Children = { whats } });
+            VerticalAlignment = VerticalAlignment.Center, Children = { historyLink } });
 
         KeyDown += (_, e) => { if (e.Key is Avalonia.Input.Key.Enter or Avalonia.Input.Key.Escape) Close(); };
         Content = new StackPanel { Margin = new Thickness(14), Children = { panel, count, bottom } };

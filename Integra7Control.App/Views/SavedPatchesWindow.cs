@@ -8,7 +8,7 @@ using Integra7Control.Core.Settings;
 namespace Integra7Control.App.Views;
 
 /// <summary>
-/// Dedicated modal window listing the saved patches (SAVED_PATCHES) with a Send
+/// Dedicated window listing the saved patches (SAVED_PATCHES) with a Send
 /// action for each, so the user can switch patches on the Integra-7 without
 /// playing a note. Follows the app theme; the list is capped at 256 patches.
 /// </summary>

@@ -258,12 +258,12 @@ public sealed class UserStudioSetsWindow : Window
             cells[i, 3].Text = sets[i].Defined
                 ? "In use"
                 : studioName == null ? "Empty (name not read yet - Read Names)" : "Empty";
-            var selected = i == this.selected;
-            rowBorders[i].Background = ThemeManager.Brush(selected ? p.Selection : (i % 2 == 0 ? p.RowEven : p.RowOdd));
+            var isSelected = i == selected;
+            rowBorders[i].Background = ThemeManager.Brush(isSelected ? p.Selection : (i % 2 == 0 ? p.RowEven : p.RowOdd));
             for (var c = 0; c < 4; c++)
             {
-                cells[i, c].Foreground = ThemeManager.Brush(selected ? p.SelectionText : p.Text);
-                cells[i, c].Opacity = (sets[i].Defined || selected) ? 1 : 0.6;
+                cells[i, c].Foreground = ThemeManager.Brush(isSelected ? p.SelectionText : p.Text);
+                cells[i, c].Opacity = (sets[i].Defined || isSelected) ? 1 : 0.6;
             }
         }
         firstRange.Text = "(USER1 - USER8 = Studio Sets " + StudioSetNumber(0) + " - " + StudioSetNumber(7) + ")";
