@@ -37,7 +37,7 @@ public static class PartControls
 
     public const int NumMacros = 4;
 
-    public const int NumMacroTargets = NumMacros;
+    public const int NumMacroTargets = 4;
 
     /// <summary>Positions of the cutoff and resonance controls in <see cref="All"/>.</summary>
     public const int Cutoff = 5;

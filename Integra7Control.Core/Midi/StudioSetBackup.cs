@@ -16,9 +16,9 @@ public static class StudioSetBackup
     {
         var messages = new List<byte[]>();
         string? name = null;
-        foreach (var (_, address, total) in Integra7Addresses.StudioSetBlocks())
+        foreach (var (_, address, size) in Integra7Addresses.StudioSetBlocks())
         {
-            var reply = await midi.RequestAsync(address, total, 800);
+            var reply = await midi.RequestAsync(address, size, 800);
             if (reply.Data == null) return (null, name);
             if (address.SequenceEqual(Integra7Addresses.StudioSetCommon) && reply.Data.Length >= 16)
                 name = Integra7Addresses.Ascii(reply.Data, 0, 16);

@@ -110,7 +110,7 @@ public static class V15Import
         // 1.5.16's own Slot codes. Up to 1.5.15 it wrote row ids,
         // so those are mapped back through the old rows.
         int slots = 0;
-        for (int i = 0; i < 4; i++)
+        for (int i = 0; i < WorkbenchSettings.NumSlots; i++)
         {
             int code = 0;
             if (int.TryParse(Get("integra7Slot" + (i + 1)), out var v)

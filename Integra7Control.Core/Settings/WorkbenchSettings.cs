@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using Integra7Control.Core.Midi;
 
 namespace Integra7Control.Core.Settings;
 
@@ -39,7 +40,7 @@ public sealed class MacroSettings
 {
     public string Name { get; set; } = "";
     public MacroTarget[] Targets { get; set; } =
-        Enumerable.Range(0, 4).Select(_ => new MacroTarget()).ToArray();
+        Enumerable.Range(0, PartControls.NumMacroTargets).Select(_ => new MacroTarget()).ToArray();
 }
 
 /// <summary>
@@ -146,7 +147,7 @@ public sealed class WorkbenchSettings
     public bool ShowPartControlsTab { get; set; }
 
     public static MacroSettings[] NewMacros() =>
-        Enumerable.Range(0, 4).Select(m => new MacroSettings { Name = "Macro " + (m + 1) }).ToArray();
+        Enumerable.Range(0, PartControls.NumMacros).Select(m => new MacroSettings { Name = "Macro " + (m + 1) }).ToArray();
 
     /// <summary>
     /// Whether the one-time copy from v1.5's config file has been done
@@ -238,13 +239,13 @@ public sealed class WorkbenchSettings
             UserStudioSets[u].Name ??= "";
         }
         BackupFolder ??= "";
-        if (Macros == null || Macros.Length != 4) Macros = NewMacros();
-        for (int m = 0; m < 4; m++)
+        if (Macros == null || Macros.Length != PartControls.NumMacros) Macros = NewMacros();
+        for (int m = 0; m < PartControls.NumMacros; m++)
         {
             Macros[m] ??= new MacroSettings();
             if (string.IsNullOrWhiteSpace(Macros[m].Name)) Macros[m].Name = "Macro " + (m + 1);
-            if (Macros[m].Targets == null || Macros[m].Targets.Length != 4)
-                Macros[m].Targets = Enumerable.Range(0, 4)
+            if (Macros[m].Targets == null || Macros[m].Targets.Length != PartControls.NumMacroTargets)
+                Macros[m].Targets = Enumerable.Range(0, PartControls.NumMacroTargets)
                     .Select(_ => new MacroTarget()).ToArray();
             foreach (var tg in Macros[m].Targets)
             {

@@ -1,6 +1,6 @@
 namespace Integra7Control.Core.Sounds;
 
-/// <summary>Bank → Expansion-code mapping (panel table 11).</summary>
+/// <summary>Bank → Expansion-code mapping.</summary>
 public sealed class Expansion
 {
     public int Code { get; }
